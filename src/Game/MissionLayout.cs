@@ -152,7 +152,7 @@ namespace DRGSMultiplayer.Game
 
         static void OnMessage(ulong from, byte type, BinaryReader r)
         {
-            if (type != MsgType.MissionLayout) return;
+            if (type != (byte)MsgType.MissionLayout) return;
             try
             {
                 if (!Net.IsHost && EnemySync.ClientActive) ClientOnLayout(r);

@@ -52,7 +52,7 @@ internal static class Session
         {
             ulong lobby = SteamLobbyFix.PendingInviteLobby;
             SteamLobbyFix.PendingInviteLobby = 0;
-            if (Net.State == NetManager.NetState.None) Net.Join(lobby);
+            if (Net.State == NetState.Offline) Net.Join(lobby);
         }
 
         if (!Connected)

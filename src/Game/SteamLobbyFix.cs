@@ -110,7 +110,7 @@ internal static class SteamLobbyFix
         try
         {
             // Only while the mod is not connected yet.
-            if (NetManager.Instance.State != DrgsNetState.Idle) return true;
+            if (NetManager.Instance.State != NetState.Offline) return true;
             var lob = _lobby;
             if (lob != null)
             {

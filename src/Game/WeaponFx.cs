@@ -213,7 +213,7 @@ namespace DRGSMultiplayer.Game
 
         static void OnMessage(ulong from, byte type, BinaryReader r)
         {
-            if (type != MsgType.WeaponFx) return;
+            if (type != (byte)MsgType.WeaponFx) return;
             try
             {
                 ulong owner = r.ReadUInt64();

@@ -128,7 +128,7 @@ public sealed class NetManager
 
     // ---------------- send ----------------
 
-    public bool Send(ulong steamId, byte[] data, bool reliable)
+    public bool Send(ulong steamId, byte[] data, bool reliable = true)
     {
         if (_loop == null && !SteamCtx.Ready) return false;
         if (steamId == 0 || data == null || data.Length == 0) return false;
@@ -142,13 +142,13 @@ public sealed class NetManager
         return true;
     }
 
-    public void Broadcast(byte[] data, bool reliable, ulong except = 0)
+    public void Broadcast(byte[] data, bool reliable = true, ulong except = 0)
     {
         if (!IsHost) return;
         foreach (var kv in Peers) if (kv.Key != except) Send(kv.Key, data, reliable);
     }
 
-    public bool SendToHost(byte[] data, bool reliable)
+    public bool SendToHost(byte[] data, bool reliable = true)
     {
         if (State != NetState.Connected && State != NetState.Handshaking) return false;
         return Send(HostId, data, reliable);

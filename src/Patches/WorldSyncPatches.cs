@@ -191,7 +191,7 @@ namespace DRGSMultiplayer.Patches
             try
             {
                 if (!EnemySync.HostActive && !EnemySync.ClientActive) return true;
-                return WorldObjectSync.PickupPrefix(__instance, __0, requirePlayerTrigger: true, out __state);
+                return WorldObjectSync.PickupPrefix(__instance, __0, fromTrigger: true, out __state);
             }
             catch (Exception e)
             {
@@ -221,7 +221,7 @@ namespace DRGSMultiplayer.Patches
             try
             {
                 if (!EnemySync.HostActive && !EnemySync.ClientActive) return true;
-                return WorldObjectSync.PickupPrefix(__instance, null, requirePlayerTrigger: false, out __state);
+                return WorldObjectSync.PickupPrefix(__instance, null, fromTrigger: false, out __state);
             }
             catch (Exception e)
             {

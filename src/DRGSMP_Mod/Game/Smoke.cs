@@ -8,7 +8,6 @@ using BepInEx;
 using DRGSMultiplayer.Net;
 using UnityEngine;
 using DRGSMultiplayer.UI;
-using static DRGSMultiplayer.UnityUtil;
 
 namespace DRGSMultiplayer.Game
 {

@@ -464,8 +464,8 @@ internal static partial class ProxyManager
         _nextLookSend = now + 10.0; // periodic re-send: lets peers that joined after catch up
         ulong me = nm.LocalId;
         var pkt = Packet.Build(MsgType.PlayerLook, (w) => WriteLook(w, me, look));
-        if (nm.IsHost) nm.Broadcast(pkt, sendUnreliable: true);
-        else nm.SendToHost(pkt, sendUnreliable: true);
+        if (nm.IsHost) nm.Broadcast(pkt, reliable: false);
+        else nm.SendToHost(pkt, reliable: false);
     }
 
     static bool _lookHooked;
@@ -504,7 +504,7 @@ internal static partial class ProxyManager
             {
                 owner = from; // trust the connection, not the payload
                 var fwd = Packet.Build(MsgType.PlayerLook, (w) => WriteLook(w, owner, look));
-                nm.Broadcast(fwd, sendUnreliable: true, except: from);
+                nm.Broadcast(fwd, reliable: false, except: from);
             }
             if (owner == 0 || owner == nm.LocalId) return;
             if (Looks.TryGetValue(owner, out var prev) && prev.Key == look.Key) return;

@@ -115,6 +115,29 @@ internal sealed class SteamTransport : ITransport
         return SteamNative.SteamAPI_SteamNetworkingIdentity_GetSteamID64(ident);
     }
 
+    // Receives on Channel until empty: each message's sender and a copy of its data go to onPacket,
+    // and every message is released back to Steam.
+    public unsafe void Pump(Action<ulong, byte[]> onPacket)
+    {
+        if (!SteamCtx.Ready) return;
+        IntPtr* msgs = stackalloc IntPtr[32];
+        int n;
+        while ((n = SteamNative.SteamAPI_ISteamNetworkingMessages_ReceiveMessagesOnChannel(SteamCtx.Messages, Channel, msgs, 32)) > 0)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                try
+                {
+                    ulong from = ReadSender(msgs[i]);
+                    var data = new byte[*(int*)((byte*)msgs[i] + 8)]; // m_pData at 0, m_cbSize at 8
+                    Marshal.Copy(*(IntPtr*)msgs[i], data, 0, data.Length);
+                    if (from != 0) onPacket(from, data);
+                }
+                finally { SteamNative.SteamAPI_SteamNetworkingMessage_t_Release(msgs[i]); }
+            }
+        }
+    }
+
     public unsafe void ClosePeer(ulong id)
     {
         if (!SteamCtx.Ready || id == 0) return;

@@ -29,6 +29,12 @@ namespace DRGSMultiplayer.Patches
             catch (Exception e) { Plugin.Log.LogError("[patch] SmokePatches.Move failed: " + e.GetBaseException().Message); }
         }
 
+        private static bool GodPrefix(Player __instance)
+        {
+            try { return !(Smoke.God && __instance == GameRefs.Player); }
+            catch (Exception e) { Smoke.Warn("god prefix", e); return true; }
+        }
+
         private static void MovePrefix(Player __instance)
         {
             try { if (Smoke.Enabled) SmokeBot.ApplyMove(__instance); }

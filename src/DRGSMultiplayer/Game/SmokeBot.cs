@@ -62,6 +62,34 @@ namespace DRGSMultiplayer.Game
             _nextPick = now + 2.0 + Rng.NextDouble();
         }
 
+        // Called before every Player.Move: the host heads for the drop pod when it is up, otherwise the dwarf
+        // wanders on a heading re-picked every few seconds and turns away when it has not moved since the last check.
+        public static void ApplyMove(Player p)
+        {
+            double now = NetManager.Now;
+            if (p != GameRefs.Player || !GameRefs.InStage || Revive.LocalDowned)
+            {
+                if (now - _lastIdleSet > 1) { _lastIdleSet = now; p.rawMoveInput = Vector2.zero; }
+                return;
+            }
+            Vector3 pos = p.transform.position;
+            if (now >= _nextStuckCheck)
+            {
+                _nextStuckCheck = now + 1.0;
+                if (_stuckInit && (pos - _stuckPos).sqrMagnitude < 0.01f)
+                {
+                    _stuckRerolls++;
+                    Pick(now, true);
+                    _detourUntil = now + 2.0;                   // leave the pod heading for a moment
+                    Plugin.Log.LogInfo($"[smoke] bot: stuck, new heading (reroll {_stuckRerolls})");
+                }
+                _stuckPos = pos; _stuckInit = true;
+            }
+            if (now >= _detourUntil && TryPodDir(p, out Vector2 pod)) { p.rawMoveInput = pod; return; }
+            if (now >= _nextPick) Pick(now, false);
+            p.rawMoveInput = _dir;
+        }
+
         public static void Tick(double now)
         {
             if (now < _nextForms) return;

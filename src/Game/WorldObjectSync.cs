@@ -390,9 +390,10 @@ namespace DRGSMultiplayer.Game
 
         private static void ApplyPodLeave(int id)
         {
-            if (!PodLeft.Add(id)) return;
+            if (PodLeft.Contains(id)) return;
             if (!PodById.TryGetValue(id, out SupplyPod pod) || !Alive(pod)) return;
             if (pod.state != SupplyPod.EState.eWaitingAccess && pod.state != SupplyPod.EState.eOpened) return;
+            PodLeft.Add(id);
             ApplyDepth++;
             try { pod.OnSupplyPodExit(); }
             finally { ApplyDepth--; }

@@ -1,28 +1,11 @@
 // Job 11 (enemy sync) through two example copies connected over loopback, in a run: EnemySync and its hooks.
 using System.Diagnostics;
 using System.Globalization;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
 public class EnemyTests
 {
-    // Host and client at the main menu, connected over loopback.
-    static (ExampleProcess host, ExampleProcess client) InRun()
-    {
-        string dir = TestHost.NewFolder();
-        var host = new ExampleProcess(dir);
-        host.WaitFor("[instance] this is instance");
-        var client = new ExampleProcess(dir);
-        foreach (var p in new[] { host, client })
-            foreach (var c in new[] { "wait 0.5", "key Space", "wait 0.2", "key Return", "wait 0.2", "key Return", "wait 0.2", "key F8", "wait 0.2" }) p.Send(c);
-        host.Send("click Local Host");
-        host.WaitFor("[net] hosting (loopback)");
-        client.Send("click Local Join");
-        host.WaitFor("[net] peer joined: Local-");
-        return (host, client);
-    }
-
     static void Start(ExampleProcess host, ExampleProcess client)
     {
         host.Send("start");
@@ -63,7 +46,7 @@ public class EnemyTests
     [Fact]
     public void HostSpawn_ClientShowsPuppetsFollowingTheHostsEnemies_AndRollsNoWavesOfItsOwn()
     {
-        var (host, client) = InRun();
+        var (host, client) = TestHost.ConnectedPair();
         using (host) using (client)
         {
             Start(host, client);
@@ -88,7 +71,7 @@ public class EnemyTests
     [Fact]
     public void ClientHit_DamagesTheHostsEnemy_AndTheHostsKillRemovesItOnBoth()
     {
-        var (host, client) = InRun();
+        var (host, client) = TestHost.ConnectedPair();
         using (host) using (client)
         {
             Start(host, client);
@@ -108,7 +91,7 @@ public class EnemyTests
     [Fact]
     public void BossLootbugHealAndHuuli_ReachTheOtherSide()
     {
-        var (host, client) = InRun();
+        var (host, client) = TestHost.ConnectedPair();
         using (host) using (client)
         {
             Start(host, client);
@@ -138,18 +121,17 @@ public class EnemyTests
     [Fact]
     public void EnemiesSpawnedBeforeTheClientsStageIsUp_ReachItThroughTheResync()
     {
-        var (host, client) = InRun();
+        var (host, client) = TestHost.ConnectedPair();
         using (host) using (client)
         {
-            var proc = (Process)typeof(ExampleProcess).GetField("_p", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
-            Process.Start("kill", $"-STOP {proc.Id}").WaitForExit();
+            Process.Start("kill", $"-STOP {client.Id}").WaitForExit();
             try
             {
                 host.Send("start"); host.Send("wait 0.2"); host.Send("spawn 3");
                 host.WaitFor("spawned 3 enemies");
                 Thread.Sleep(500);
             }
-            finally { Process.Start("kill", $"-CONT {proc.Id}").WaitForExit(); }
+            finally { Process.Start("kill", $"-CONT {client.Id}").WaitForExit(); }
             client.WaitFor("[enemy] client: resync requested for stage 0 (0 puppets)");
             host.WaitFor(new Regex(@"\[enemy\] host: resync -> \d+: 3 shared enemies"));
             Until(client, e => e.Count == 3);

@@ -5,24 +5,6 @@ using Xunit;
 
 public class RunTests
 {
-    // Two copies at the main menu, the first hosting, the second joined.
-    static (ExampleProcess host, ExampleProcess guest) Pair()
-    {
-        string dir = TestHost.NewFolder();
-        var host = new ExampleProcess(dir);
-        host.WaitFor("loaded (overlay key: F8)");
-        var guest = new ExampleProcess(dir);
-        guest.WaitFor("loaded (overlay key: F8)");
-        foreach (var p in new[] { host, guest })
-            foreach (var c in new[] { "wait 0.5", "key Space", "wait 0.2", "key Return", "wait 0.2", "key Return", "wait 0.2", "key F8", "wait 0.2" }) p.Send(c);
-        host.Send("click Local Host");
-        host.WaitFor("[net] hosting (loopback)");
-        guest.Send("click Local Join");
-        guest.WaitFor("[net] connected to host Local-Host (1)");
-        host.WaitFor("[net] peer joined: Local-");
-        return (host, guest);
-    }
-
     static void StartRun(ExampleProcess host, ExampleProcess guest)
     {
         host.Send("wait 0.5"); host.Send("start");
@@ -35,7 +17,7 @@ public class RunTests
     [Fact]
     public void RunStart_ClientWaitsForHost_HostStartGivesBothTheSameSeedRngAndLevel()
     {
-        var (host, guest) = Pair();
+        var (host, guest) = TestHost.ConnectedPair();
         using (host) using (guest)
         {
             guest.Send("start");
@@ -61,7 +43,7 @@ public class RunTests
     [Fact]
     public void RemotePlayers_ProxyFollowsGoto_LabelShowsHp_SkinChangeIsShown()
     {
-        var (host, guest) = Pair();
+        var (host, guest) = TestHost.ConnectedPair();
         using (host) using (guest)
         {
             string id = Id(guest);
@@ -78,7 +60,7 @@ public class RunTests
     [Fact]
     public void Gates_StageEndAndShopExitWaitForEveryPlayer()
     {
-        var (host, guest) = Pair();
+        var (host, guest) = TestHost.ConnectedPair();
         using (host) using (guest)
         {
             StartRun(host, guest);
@@ -99,7 +81,7 @@ public class RunTests
     [Fact]
     public void Downed_RevivedByTeammate_AllDownIsRunLost_EndRunTellsTheOthers()
     {
-        var (host, guest) = Pair();
+        var (host, guest) = TestHost.ConnectedPair();
         using (host) using (guest)
         {
             StartRun(host, guest);

@@ -53,6 +53,25 @@ public static class TestHost
         return dir;
     }
 
+    /// <summary>Two copies of one new folder at the main menu with the overlay open: the first hosting over loopback,
+    /// the second joined to it.</summary>
+    public static (ExampleProcess host, ExampleProcess client) ConnectedPair()
+    {
+        string dir = NewFolder();
+        var host = new ExampleProcess(dir);
+        host.WaitFor("loaded (overlay key: F8)");
+        var client = new ExampleProcess(dir);
+        client.WaitFor("loaded (overlay key: F8)");
+        foreach (var p in new[] { host, client })
+            foreach (var c in new[] { "wait 0.5", "key Space", "wait 0.2", "key Return", "wait 0.2", "key Return", "wait 0.2", "key F8", "wait 0.2" }) p.Send(c);
+        host.Send("click Local Host");
+        host.WaitFor("[net] hosting (loopback)");
+        client.Send("click Local Join");
+        client.WaitFor("[net] connected to host Local-Host (1)");
+        host.WaitFor("[net] peer joined: Local-");
+        return (host, client);
+    }
+
     /// <summary>A UDP port of 127.0.0.1 that is free now and not handed out before in this test run.</summary>
     public static int FreePort()
     {
@@ -149,6 +168,7 @@ public sealed class ExampleProcess : IDisposable
 
     public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
     public bool HasExited => _p.HasExited;
+    public int Id => _p.Id;
 
     /// <summary>Types one command line; the next WaitFor looks only at lines printed from now on.</summary>
     public void Send(string command)

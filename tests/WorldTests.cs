@@ -9,17 +9,7 @@ public sealed class WorldPair : IDisposable
 
     public WorldPair()
     {
-        string dir = TestHost.NewFolder();
-        Host = new ExampleProcess(dir);
-        Host.WaitFor("loaded (overlay key: F8)");
-        Client = new ExampleProcess(dir);
-        Client.WaitFor("loaded (overlay key: F8)");
-        foreach (var p in new[] { Host, Client })
-            foreach (var c in new[] { "wait 0.5", "key Space", "wait 0.2", "key Return", "wait 0.2", "key Return", "wait 0.2", "key F8", "wait 0.2" }) p.Send(c);
-        Host.Send("click Local Host");
-        Host.WaitFor("[net] hosting (loopback)");
-        Client.Send("click Local Join");
-        Host.WaitFor("[net] peer joined: Local-");
+        (Host, Client) = TestHost.ConnectedPair();
         Host.Send("start");
         Client.WaitFor("[terrain] resync requested for stage 0 (144 blocks tracked)");
     }

@@ -7,7 +7,7 @@ static partial class Commands
     /// picked: by the smoke bot, or `key Return` for the first card).
     public static void Levelup(string[] args)
     {
-        var gc = UnityEngine.Object.FindFirstObjectByType<GameController>();
+        var gc = RunGc;
         if (gc.State != GameController.EGameState.InLevel) { Console.WriteLine($"levelup: not in a stage (state {gc.State})"); return; }
         gc.uiManager.LevelUpScreen.Open();
         Console.WriteLine("levelup: level-up screen open");

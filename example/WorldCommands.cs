@@ -10,7 +10,6 @@ namespace Example;
 
 static partial class Commands
 {
-    static GameController WorldGc => UnityEngine.Object.FindFirstObjectByType<GameController>();
     static int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
     static string Xz(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0})", p.x, p.z);
     static T[] All<T>() where T : UnityEngine.Object
@@ -23,7 +22,7 @@ static partial class Commands
     // dig <x> <y> [damage]: the dwarf mines the block of that cell (by default hard enough to break it).
     public static void Dig(string[] args)
     {
-        var b = WorldGc.mapGenerator.GetBlock(Int(args[0]), Int(args[1]));
+        var b = RunGc.mapGenerator.GetBlock(Int(args[0]), Int(args[1]));
         if (b == null) { Console.WriteLine($"dig: no block at {args[0]},{args[1]}"); return; }
         b.TakeDamage(args.Length > 2 ? double.Parse(args[2], CultureInfo.InvariantCulture) : b.life);
         Console.WriteLine(b == null ? $"dig: block {args[0]},{args[1]} broken" : $"dig: block {args[0]},{args[1]} life {b.life:0.#}/{b.maxLife}"
@@ -33,7 +32,7 @@ static partial class Commands
     // collect <currency|egg|pickup|tnt|aquark> [n]: the dwarf collects (or arms, or delivers) for the objectives.
     public static void Collect(string[] args)
     {
-        var t = WorldGc.objectiveTracker;
+        var t = RunGc.objectiveTracker;
         int n = args.Length > 1 ? Int(args[1]) : 1;
         for (int i = 0; i < n; i++)
             switch (args[0])
@@ -51,7 +50,7 @@ static partial class Commands
     // layout <n,n,...>: the game changes its list of stages with a Huuli.
     public static void Layout(string[] args)
     {
-        var l = WorldGc.runStateManager.huuliStages;
+        var l = RunGc.runStateManager.huuliStages;
         l.Clear();
         foreach (var s in args[0].Split(',', StringSplitOptions.RemoveEmptyEntries)) l.Add(Int(s));
         Console.WriteLine($"layout: huuliStages [{string.Join(",", l)}]");
@@ -60,7 +59,7 @@ static partial class Commands
     // zone: the game places an activation zone 4 m east of the dwarf.
     public static void Zone(string[] args)
     {
-        var gc = WorldGc;
+        var gc = RunGc;
         var z = gc.mapGenerator.PlaceActivationZone(gc.player.transform.position + new Vector3(4f, 0f, 0f), 0, 2, ActivationZone.ERewardType.SupplyPod);
         if (z == null) { Console.WriteLine("zone: none placed"); return; }
         CoreGameEvents.TriggerActivationZoneAdded(z.rewardType);
@@ -93,24 +92,24 @@ static partial class Commands
         int x = Int(args[0]), y = Int(args[1]);
         var lp = All<LevelPickup>().FirstOrDefault(p => p.X == x && p.Y == y);
         if (lp == null) { Console.WriteLine($"pickup: no crate at {x},{y}"); return; }
-        lp.OnTriggerEnter(WorldGc.player.body);
+        lp.OnTriggerEnter(RunGc.player.body);
         Console.WriteLine($"pickup: crate {x},{y} {lp.state}");
     }
 
     // sack <x> <z>: the dwarf touches the egg sack there.
     public static void Sack(string[] args)
     {
-        var at = new Vector3(float.Parse(args[0], CultureInfo.InvariantCulture), 0f, float.Parse(args[1], CultureInfo.InvariantCulture));
+        var at = new Vector3(RunNum(args[0]), 0f, RunNum(args[1]));
         var s = All<MapEggSack>().FirstOrDefault(e => (e.transform.position - at).magnitude < 1f);
         if (s == null) { Console.WriteLine($"sack: no egg sack at {Xz(at)}"); return; }
-        s.OnTriggerEnter(WorldGc.player.body);
+        s.OnTriggerEnter(RunGc.player.body);
         Console.WriteLine($"sack: touched at {Xz(s.transform.position)} ({(s.isTriggered ? "triggered" : "waiting for the host")})");
     }
 
     // fire <projectile|explosion|shrapnel|beam|beamoff>: the dwarf's weapons fire ahead of it.
     public static void Fire(string[] args)
     {
-        var p = WorldGc.player;
+        var p = RunGc.player;
         var ahead = p.transform.position + p.transform.forward * 3f;
         switch (args.FirstOrDefault())
         {
@@ -143,7 +142,7 @@ static partial class Commands
 
     static partial void StateWorld(List<string> lines)
     {
-        var gc = WorldGc;
+        var gc = RunGc;
         if (gc == null) return;
         var map = gc.mapGenerator;
         lines.Add($"map: blocks={map.blocks.Values.Count(b => b != null)} destroyed={map.destroyedBlocks} pickups spawned={PickupSpawner.Spawned}"

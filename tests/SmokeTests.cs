@@ -30,7 +30,7 @@ public class SmokeTests
         for (int i = 0; i < 2; i++)
         {
             var p = i == 0 ? host : client;
-            Assert.True(Vector2.Distance(before[i], Pos(p)) > 1f, "the bot walks the dwarf");
+            Assert.True((before[i] - Pos(p)).magnitude > 1f, "the bot walks the dwarf");
             Assert.Contains("damage: hp 100/100", p.Output);                     // god mode
             p.WaitFor("[smoke] summary: reachedStage=True maxStage=0 connectedEver=True levelups=1", 30);
             p.WaitFor("[smoke] done");

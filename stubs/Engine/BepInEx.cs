@@ -65,7 +65,7 @@ namespace BepInEx.Unity.IL2CPP.Utils
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public static class Logger
     {
@@ -99,7 +99,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase() { }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }

@@ -38,17 +38,14 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         protected readonly T[] Items;
         public Il2CppArrayBase(T[] items) { Items = items; }
-        public Il2CppArrayBase(long size) { Items = new T[size]; }
         public int Length => Items.Length;
-        public int Count => Items.Length;
-        public T this[int i] { get => Items[i]; set => Items[i] = value; }
+        public T this[int i] => Items[i];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => Items.GetEnumerator();
     }
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
     {
         public Il2CppReferenceArray(T[] items) : base(items) { }
-        public Il2CppReferenceArray(long size) : base(size) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
     }
 }
@@ -100,10 +97,8 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        /// <summary>Types registered with the IL2CPP runtime (recorded only: nothing else needs registering here).</summary>
-        public static readonly List<Type> Registered = new();
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp(typeof(T));
-        public static void RegisterTypeInIl2Cpp(Type t) { lock (Registered) if (!Registered.Contains(t)) Registered.Add(t); }
+        /// <summary>Plain .NET types need no registering here.</summary>
+        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
     }
 }
 
@@ -123,7 +118,6 @@ namespace Il2CppSystem
         Type(System.Type t) { Managed = t; }
         public static Type From(System.Type t) { lock (Cache) return Cache.TryGetValue(t, out var r) ? r : Cache[t] = new Type(t); }
         public string Name => Managed.Name;
-        public override string ToString() => Managed.FullName;
     }
 }
 
@@ -134,13 +128,10 @@ namespace Il2CppSystem.Collections.Generic
         readonly System.Collections.Generic.List<T> _items = new();
         public List() { }
         public int Count => _items.Count;
-        public T this[int i] { get => _items[i]; set => _items[i] = value; }
+        public T this[int i] => _items[i];
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
-        public void RemoveAt(int i) => _items.RemoveAt(i);
         public void Clear() => _items.Clear();
-        public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
         public T[] ToArray() => _items.ToArray();
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
 
-    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum EventType { Repaint = 7 }
 
     /// <summary>The event an OnGUI pass handles: the host runs one Repaint pass per frame.</summary>
     public class Event
@@ -31,7 +31,6 @@ namespace UnityEngine
     {
         public string Kind, Text;
         public bool Enabled;
-        public Rect Rect;
         public override string ToString() => Kind == "button" ? $"[button{(Enabled ? "" : ", disabled")}] {Text}" : $"[{Kind}] {Text}";
     }
 
@@ -44,14 +43,14 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        static void Add(string kind, Rect r, string text) => Pass.Add(new GuiItem { Kind = kind, Text = text ?? "", Enabled = enabled, Rect = r });
+        static void Add(string kind, string text) => Pass.Add(new GuiItem { Kind = kind, Text = text ?? "", Enabled = enabled });
 
-        public static void Box(Rect position, string text) => Add("box", position, text);
-        public static void Label(Rect position, string text) => Add("label", position, text);
-        public static void Label(Rect position, string text, GUIStyle style) => Add("label", position, text);
+        public static void Box(Rect position, string text) => Add("box", text);
+        public static void Label(Rect position, string text) => Add("label", text);
+        public static void Label(Rect position, string text, GUIStyle style) => Add("label", text);
         public static bool Button(Rect position, string text)
         {
-            Add("button", position, text);
+            Add("button", text);
             if (!enabled || Clicked == null || Clicked != text) return false;
             Clicked = null;
             return true;

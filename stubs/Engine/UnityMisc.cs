@@ -1,6 +1,6 @@
 // Stand-in for the rest of the UnityEngine surface the plug-in touches: Time, Input/KeyCode, Application (Quit, log callback),
 // Debug, Screen, Camera, rendering components (plain fields), Animator (parameter store), UI.Image, AI.NavMeshAgent,
-// VFX.VisualEffect, and Addressables (assets registered by key, handles completing on a later frame).
+// VFX.VisualEffect, Addressables (assets registered by key, handles completing on a later frame) and the one scene.
 using System;
 using System.Collections.Generic;
 
@@ -32,12 +32,11 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Down = new();
         internal static readonly HashSet<KeyCode> Pending = new();
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
         public static bool anyKeyDown => Down.Count > 0;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum StackTraceLogType { None, ScriptOnly, Full }
+    public enum LogType { Error, Warning, Log, Exception }
+    public enum StackTraceLogType { None, ScriptOnly }
 
     public static class Application
     {
@@ -119,6 +118,7 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source) { shader = source.shader; name = source.name; _colors = new(source._colors); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        /// <summary>Every shader here has the two colour properties the plug-in tints, and any property set on the material.</summary>
         public bool HasProperty(string name) => name == "_Color" || name == "_BaseColor" || _colors.ContainsKey(name);
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
@@ -172,17 +172,17 @@ namespace UnityEngine
     }
     public class Light : Behaviour { }
 
+    /// <summary>Nothing is drawn here: playing and clearing particles change nothing the plug-in reads.</summary>
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play(bool withChildren) => isPlaying = true;
+        public void Play(bool withChildren) { }
         public void Clear(bool withChildren) { }
     }
 
-    public class Collider : Component { public bool enabled { get; set; } = true; }
+    public class Collider : Component { }
     public class CapsuleCollider : Collider { }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     /// <summary>Animator parameters stored by hash (no state machine).</summary>
     public class Animator : Behaviour
@@ -219,11 +219,11 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.VFX
 {
+    /// <summary>Nothing is drawn here: playing and restarting an effect change nothing the plug-in reads.</summary>
     public class VisualEffect : Behaviour
     {
-        public bool playing { get; private set; }
-        public void Play() => playing = true;
-        public void Reinit() => playing = false;
+        public void Play() { }
+        public void Reinit() { }
     }
 }
 
@@ -234,7 +234,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<TObject>
     {
         internal UnityEngine.AddressableAssets.Addressables.Op Op;
-        public bool IsValid() => Op != null;
         public bool IsDone => Op != null && Op.Done;
         public AsyncOperationStatus Status => Op == null || !Op.Done ? AsyncOperationStatus.None : Op.Result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public TObject Result => Op != null && Op.Done && Op.Result is TObject t ? t : default;
@@ -266,7 +265,6 @@ namespace UnityEngine.AddressableAssets
             Pending.Add(op);
             return new AsyncOperationHandle<TObject> { Op = op };
         }
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
 
         internal static void Complete()
         {
@@ -274,25 +272,17 @@ namespace UnityEngine.AddressableAssets
             Pending.Clear();
         }
     }
-}
-
-namespace UnityEngine.AddressableAssets
-{
-    using UnityEngine.ResourceManagement.AsyncOperations;
 
     /// <summary>A reference to an addressable asset by its GUID (the key Addressables loads it by).</summary>
     public class AssetReference : Il2CppSystem.Object
     {
-        public AssetReference() { }
         public AssetReference(string guid) { AssetGUID = guid; }
         public string AssetGUID { get; set; } = "";
         public object RuntimeKey => AssetGUID;
-        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
     }
     public class AssetReferenceT<TObject> : AssetReference where TObject : Object
     {
         public AssetReferenceT(string guid) : base(guid) { }
-        public AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
     }
     public class AssetReferenceGameObject : AssetReferenceT<GameObject>
     {
@@ -308,6 +298,5 @@ namespace UnityEngine.SceneManagement
         public int handle;
         internal static Scene Game => new() { handle = 1 };
         public bool IsValid() => handle != 0;
-        public string name => handle != 0 ? "Game" : null;
     }
 }

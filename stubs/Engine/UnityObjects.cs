@@ -10,9 +10,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
+    public enum PrimitiveType { Sphere, Capsule }
+    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -20,7 +20,7 @@ namespace UnityEngine
         /// <summary>Every live object by instance id (destroyed ones leave it).</summary>
         internal static readonly SortedDictionary<int, Object> Registry = new();
         int _id;
-        internal bool Destroyed, KeepOnLoad;
+        internal bool Destroyed;
 
         string _name = "";
         public virtual string name { get => _name; set => _name = value; }
@@ -31,12 +31,10 @@ namespace UnityEngine
         void Register() { _id = ++_nextId; Registry[_id] = this; }
 
         public int GetInstanceID() => _id;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         static bool Dead(Object o) => o is null || o.Destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object o) => o is Object u ? this == u : o is null && Destroyed;
         public override int GetHashCode() => _id;
 
@@ -65,11 +63,8 @@ namespace UnityEngine
             Registry.Remove(_id);
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            var go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.KeepOnLoad = true;
-        }
+        /// <summary>The one scene is never unloaded here: every object stays.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         // ---- find ----
         static bool Findable(Object o, bool includeInactive) => includeInactive || o switch
@@ -87,17 +82,13 @@ namespace UnityEngine
             => new Il2CppReferenceArray<T>(All(typeof(T), false).Cast<T>().ToArray());
         public static Object FindFirstObjectByType(Il2CppSystem.Type type) => All(type.Managed, false).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => (T)All(typeof(T), false).FirstOrDefault();
-        public static Object FindObjectOfType(Il2CppSystem.Type type) => FindFirstObjectByType(type);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
 
         // ---- instantiate ----
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, null, null, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation);
 
-        static Object Clone(Object original, Transform parent, Vector3? pos, Quaternion? rot, bool worldStays = false)
+        static Object Clone(Object original, Transform parent, Vector3? pos, Quaternion? rot)
         {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject || original is Component)
@@ -108,7 +99,7 @@ namespace UnityEngine
                 go.name = srcGo.name + "(Clone)";
                 var t = go.transform;
                 if (pos.HasValue) { t.SetParent(parent, false); t.position = pos.Value; t.rotation = rot.Value; }
-                else if (parent != null) t.SetParent(parent, worldStays);
+                else if (parent != null) t.SetParent(parent, false);
                 foreach (var c in map.Values.OfType<Component>()) Remap(c, map);
                 foreach (var mb in map.Values.OfType<MonoBehaviour>()) EngineHost.Awake(mb);
                 return map[original];
@@ -118,7 +109,7 @@ namespace UnityEngine
             return copy;
         }
 
-        void Fresh() { ResetPointer(); Destroyed = false; KeepOnLoad = false; Register(); OwnCopies(); }
+        void Fresh() { ResetPointer(); Destroyed = false; Register(); OwnCopies(); }
         /// <summary>After a field-by-field copy: take own copies of the collections the object keeps.</summary>
         internal virtual void OwnCopies() { }
 
@@ -162,8 +153,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
@@ -171,10 +160,8 @@ namespace UnityEngine
     {
         internal List<Component> Components = new();
         bool _active = true;
-        public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; AddComponent<Transform>(); }
         public GameObject(string name, params Il2CppSystem.Type[] components)
         {
@@ -185,7 +172,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.Parent == null || transform.Parent.gameObject.activeInHierarchy);
         /// <summary>Assets (prefabs registered with Addressables) are in no scene and Find* skips them.</summary>
@@ -221,11 +207,8 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Il2CppSystem.Type type) => Components.FirstOrDefault(type.Managed.IsInstanceOfType);
         public Il2CppArrayBase<T> GetComponents<T>() => new Il2CppReferenceArray<T>(Components.OfType<T>().ToArray());
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.Components.OfType<T>()).FirstOrDefault();
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive)
             => new Il2CppReferenceArray<T>(Tree(includeInactive).SelectMany(g => g.Components.OfType<T>()).ToArray());
 
@@ -249,11 +232,7 @@ namespace UnityEngine
         public string tag { get => gameObject?.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject?.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Il2CppSystem.Type type) => gameObject.GetComponent(type);
         public Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -265,10 +244,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform() { }
-        public Transform(IntPtr pointer) : base(pointer) { }
-
-        public Transform parent { get => Parent; set => SetParent(value, true); }
+        public Transform parent => Parent;
         public Transform root { get { var t = this; while (t.Parent != null) t = t.Parent; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
@@ -316,10 +292,8 @@ namespace UnityEngine
             get => Parent == null ? localRotation : Parent.rotation * localRotation;
             set => localRotation = Parent == null ? value : Quaternion.Inverse(Parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -338,8 +312,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public RectTransform() { }
-        public RectTransform(IntPtr pointer) : base(pointer) { }
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; }
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);

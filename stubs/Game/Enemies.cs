@@ -8,8 +8,8 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using EnemyList = Il2CppSystem.Collections.Generic.List<Enemy>;
 
-public enum EEnemy { Grunt, Spitter, LootBug, GoldenLootBug, Huuli, Dreadnought, Arbalest }
-public enum EDamageType { Kinetic, Explosive, Fire, Cold, Electric, Acid }
+public enum EEnemy { Grunt, LootBug, GoldenLootBug, Huuli, Dreadnought, Arbalest }
+public enum EDamageType { Kinetic, Explosive }
 public enum EDamageSource { Weapon, Enemy }
 
 // What can be hit: the dwarves (IsPlayer) and the enemies.
@@ -17,6 +17,7 @@ public partial class Entity : MonoBehaviour
 {
     public bool IsPlayer;
     public Entity() => IsPlayer = this is Player;
+    public Entity(IntPtr pointer) : base(pointer) => IsPlayer = this is Player;
 }
 
 public partial class Enemy : Entity
@@ -195,7 +196,7 @@ public partial class EnemySpawner : MonoBehaviour
         e.agent = go.AddComponent<UnityEngine.AI.NavMeshAgent>();
         (e.maxHp, e.speed) = id switch
         {
-            EEnemy.Grunt => (100L, 2f), EEnemy.Spitter => (60L, 1.5f), EEnemy.LootBug => (200L, 1.5f),
+            EEnemy.Grunt => (100L, 2f), EEnemy.LootBug => (200L, 1.5f),
             EEnemy.GoldenLootBug => (400L, 1.5f), EEnemy.Huuli => (300L, 1.5f), EEnemy.Dreadnought => (5000L, 1f), _ => (4000L, 1f),
         };
         BaseEnemyBehaviour b = id switch
@@ -209,9 +210,8 @@ public partial class EnemySpawner : MonoBehaviour
         b.target = player;
         e.behaviour = b;
         if (id is EEnemy.Grunt or EEnemy.Dreadnought) b.AddWeapon(go.AddComponent<MeleeWeaponSkillHandler>(), 1.5f, 1.5f, 1);
-        if (id is EEnemy.Spitter or EEnemy.Arbalest) b.AddWeapon(go.AddComponent<AIProjectileHandler>(), 10f, 3f, 1);
-        if (b is EnemyBehaviourDreadnought d) d.phases = BaseEnemyBehaviour.Phases(e);
-        if (b is EnemyBehaviourArbalest a) a.phases = BaseEnemyBehaviour.Phases(e);
+        if (id is EEnemy.Arbalest) b.AddWeapon(go.AddComponent<AIProjectileHandler>(), 10f, 3f, 1);
+        if (id is EEnemy.Dreadnought or EEnemy.Arbalest) b.phases = BaseEnemyBehaviour.Phases(e);
         e.OnSpawn(scaleMode);
         enemies.Add(e);
         return e;
@@ -227,7 +227,7 @@ public partial class EnemySpawner : MonoBehaviour
     }
 }
 
-// An enemy's AI: walks toward its target and uses its weapons when in range.
+// An enemy's AI: walks toward its target and uses its weapons when in range; a boss also uses the skills of its phases.
 public partial class BaseEnemyBehaviour : MonoBehaviour
 {
     public enum EnemyState { Idle, Walk }
@@ -235,6 +235,8 @@ public partial class BaseEnemyBehaviour : MonoBehaviour
     public Enemy owner;
     public Player target;
     public Il2CppSystem.Collections.Generic.List<AIWeaponHandler> weaponHandlers = new();
+    public Il2CppReferenceArray<AIPhase> phases;
+    public AISkill activeSkill;
 
     public void AddWeapon(AIWeaponHandler h, float range, float interval, long damage)
     {
@@ -245,7 +247,7 @@ public partial class BaseEnemyBehaviour : MonoBehaviour
         weaponHandlers.Add(h);
     }
 
-    public virtual void DoUpdate(float dt)
+    public void DoUpdate(float dt)
     {
         Player t = target != null ? target : owner.player;
         if (t == null) return;
@@ -258,6 +260,7 @@ public partial class BaseEnemyBehaviour : MonoBehaviour
             h.cooldown -= dt;
             if (h.cooldown <= 0f && dist <= h.range) { h.cooldown = h.interval; h.ActivateWeapon(); }
         }
+        TickSkills(dt);
     }
 
     protected virtual void Walk(Vector3 to, float dist, float dt)
@@ -283,12 +286,12 @@ public partial class BaseEnemyBehaviour : MonoBehaviour
     }
 
     // Bosses use the skills of their phase in turn, one at a time.
-    protected void TickSkills(Il2CppReferenceArray<AIPhase> phases, ref AISkill activeSkill, float dt)
+    void TickSkills(float dt)
     {
-        if (activeSkill != null && activeSkill.IsExecuting) return;
+        if (phases == null || (activeSkill != null && activeSkill.IsExecuting)) return;
         activeSkill = null;
         skillCooldown -= dt;
-        if (skillCooldown > 0f || phases == null || phases.Length == 0) return;
+        if (skillCooldown > 0f || phases.Length == 0) return;
         skillCooldown = 6f;
         int phase = owner.currentHp * 2 > owner.maxHp || phases.Length < 2 ? 0 : 1;
         var skills = phases[phase].AllSkills[0];
@@ -306,17 +309,7 @@ public partial class AIPhase : Il2CppSystem.Object
     public Il2CppSystem.Collections.Generic.List<Il2CppReferenceArray<AISkill>> AllSkills = new();
 }
 
-public partial class EnemyBehaviourArbalest : BaseEnemyBehaviour
-{
-    public Il2CppReferenceArray<AIPhase> phases;
-    public AISkill activeSkill;
-
-    public override void DoUpdate(float dt)
-    {
-        base.DoUpdate(dt);
-        TickSkills(phases, ref activeSkill, dt);
-    }
-}
+public partial class EnemyBehaviourArbalest : BaseEnemyBehaviour { }
 
 // A boss skill: starts, performs its attack after a wind-up, and is executing until its duration ends.
 public partial class AISkill : MonoBehaviour
@@ -350,7 +343,7 @@ public partial class AISkill : MonoBehaviour
 public partial class AIFireballFanSkill : AISkill
 {
     public AIProjectileHandler projectileHandler;
-    public override void Activate() => base.Activate();
+    public override void Activate() => base.Activate();   // its own method, so that a patch on it leaves the other skills alone
     protected override void Perform() { if (projectileHandler != null) projectileHandler.ActivateWeapon(); }
 }
 
@@ -443,7 +436,7 @@ public partial class SpawnHuuliArtifactData
 // Boss spawns of the mission handlers: the bosses appear near the player and the stage-boss event fires.
 internal static class BossSpawn
 {
-    public static EnemyList Spawn(EnemySpawner spawner, EEnemy id)
+    public static EnemyList Spawn(EnemySpawner spawner, EEnemy id, LevelObjective.EType objectiveType)
     {
         var bosses = new EnemyList();
         Vector3 pos = default;
@@ -451,7 +444,7 @@ internal static class BossSpawn
         Enemy e = spawner.SpawnAt(id, pos, EnemySpawner.EEnemyScaleMode.Default);
         if (e == null) return bosses;
         bosses.Add(e);
-        CoreGameEvents.TriggerStageBossSpawned(new StageBossSpawnArgs(bosses, default));
+        CoreGameEvents.TriggerStageBossSpawned(new StageBossSpawnArgs(bosses, objectiveType));
         return bosses;
     }
 }
@@ -459,15 +452,14 @@ internal static class BossSpawn
 public partial class EggHuntMissionHandler
 {
     public EnemySpawner spawner;
-    public void SpawnBoss() => BossSpawn.Spawn(spawner, EEnemy.Arbalest);
+    public void SpawnBoss() => BossSpawn.Spawn(spawner, EEnemy.Arbalest, LevelObjective.EType.Eggs);
 }
 
 namespace Assets.Scripts
 {
     public partial class EnemyAnimator : MonoBehaviour
     {
-        public int attackAnimations;
-        public void BeginAttackAnimation() => attackAnimations++;
+        public void BeginAttackAnimation() { }   // the stand-in draws no animation
     }
 }
 
@@ -482,18 +474,13 @@ namespace Assets.Scripts.SkillSystem
         public virtual void ActivateWeapon() { }
     }
 
-    // Shoots a projectile at the owner's player.
+    // A ranged weapon: its shot at the owner's player starts the attack animation (the stand-in's shots hit nothing).
     public partial class AIProjectileHandler : AIWeaponHandler
     {
-        public int shots;
-        public Vector3 lastAim;
-
         public override void ActivateWeapon()
         {
             if (owner == null || owner.player == null) return;
             if (owner.enemyAnimator != null) owner.enemyAnimator.BeginAttackAnimation();
-            lastAim = owner.player.transform.position;
-            shots++;
         }
     }
 
@@ -517,17 +504,7 @@ namespace Assets.Scripts.SkillSystem
 
 namespace Assets.Scripts.EnemyBehaviours
 {
-    public partial class EnemyBehaviourDreadnought : BaseEnemyBehaviour
-    {
-        public Il2CppReferenceArray<AIPhase> phases;
-        public AISkill activeSkill;
-
-        public override void DoUpdate(float dt)
-        {
-            base.DoUpdate(dt);
-            TickSkills(phases, ref activeSkill, dt);
-        }
-    }
+    public partial class EnemyBehaviourDreadnought : BaseEnemyBehaviour { }
 
     // Loot bugs and Huuli: from their start state they walk away from the player.
     public partial class EnemyBehaviourLootGoblin : BaseEnemyBehaviour
@@ -546,6 +523,6 @@ namespace Assets.Scripts.LevelObjectives.Handlers
     public partial class EliminationMissionHandler
     {
         public EnemySpawner spawner;
-        public void OnCoreLevelBegin() => BossSpawn.Spawn(spawner, EEnemy.Dreadnought);
+        public void OnCoreLevelBegin() => BossSpawn.Spawn(spawner, EEnemy.Dreadnought, LevelObjective.EType.Elimination);
     }
 }

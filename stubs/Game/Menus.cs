@@ -42,7 +42,6 @@ namespace DRS.UI
 public partial class UIManager
 {
     public UISplashScreen Splash;
-    public UILoadingForm LoadingScreen;
     public UILevelUpForm LevelUpScreen;
     public UIOverclockForm OverclockScreen;
     public UIMutatorForm MutatorScreen;
@@ -58,9 +57,9 @@ public partial class UIManager
         var sel = Splash.Splash.saveSlotSelector = Form<UISaveSlotSelector>("UISaveSlotSelector", Splash.Splash.transform);
         sel.uiSaveSlots = Buttons<UISaveSlot>(sel, 3);
         for (int i = 0; i < sel.uiSaveSlots.Length; i++) sel.uiSaveSlots[i].data = SaveSlotData.Read(i);
-        LoadingScreen = Form<UILoadingForm>("UILoadingForm");
-        LoadingScreen.pressAnyKey = new GameObject("PressAnyKey");
-        LoadingScreen.pressAnyKey.transform.SetParent(LoadingScreen.transform);
+        var loading = Form<UILoadingForm>("UILoadingForm");
+        loading.pressAnyKey = new GameObject("PressAnyKey");
+        loading.pressAnyKey.transform.SetParent(loading.transform);
         LevelUpScreen = Form<UILevelUpForm>("UILevelUpForm");
         LevelUpScreen.skillButtons = Buttons<UISkillButton>(LevelUpScreen, 3);
         OverclockScreen = Form<UIOverclockForm>("UIOverclockForm");
@@ -68,10 +67,10 @@ public partial class UIManager
         OverclockScreen.overclockButton1 = oc[0]; OverclockScreen.overclockButton2 = oc[1];
         MutatorScreen = Form<UIMutatorForm>("UIMutatorForm");
         MutatorScreen.mutatorSetButtons = Buttons<UIMutatorSetButton>(MutatorScreen, 3);
-        for (int i = 0; i < MutatorScreen.mutatorSetButtons.Length; i++) MutatorScreen.mutatorSetButtons[i].mutatorDataSet = new MutatorDataSet { name = "Mutators" + i };
+        foreach (var b in MutatorScreen.mutatorSetButtons) b.mutatorDataSet = new MutatorDataSet();
         ShopScreen = Form<UIShopScreen>("UIShopScreen");
         Splash.Show(); Splash.Splash.Show();
-        LoadingScreen.Open(() => Splash.Splash.SetFlow(UISplashForm.EFlow.PickRank));
+        loading.Open(() => Splash.Splash.SetFlow(UISplashForm.EFlow.PickRank));
     }
 
     T Form<T>(string name, Transform parent = null) where T : UIObject
@@ -196,7 +195,7 @@ public partial class CoreGameEvents
     public static void TriggerLoadingContinue() => OnLoadingContinue?.Invoke();
 }
 
-public enum ESkillRarity { Common, Rare, Epic, Legendary }
+public enum ESkillRarity { Common }
 
 public partial class UISkillButton : UIButton
 {
@@ -244,7 +243,7 @@ public partial class UIOverclockForm : UIChoiceForm
     public void OnSalvageButton() => Close();
 }
 
-public partial class MutatorDataSet { public string name; }
+public partial class MutatorDataSet { }
 
 public partial class UIMutatorSetButton : UIButton
 {

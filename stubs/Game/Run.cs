@@ -147,11 +147,12 @@ public partial class GameController : MonoBehaviour
 
 public partial class Player : Entity
 {
+    public Player() { }
+    public Player(IntPtr pointer) : base(pointer) { }
     public Transform gfxContainer;
     public PlayerSkinController SkinController;
     public Vector2 rawMoveInput;
     public bool primaryTriggerDown;
-    public bool weaponsEnabled = true;
     public long currentHp = 100;
     public PlayerStat maxHp = new PlayerStat { Value = 100f };
     public float moveSpeed = 6f;
@@ -217,7 +218,7 @@ public partial class Player : Entity
         currentHp = Math.Min((long)maxHp.Value, currentHp + amount);
     }
 
-    public void ToggleWeapons(bool on) => weaponsEnabled = on;
+    public void ToggleWeapons(bool on) { }   // the stand-in's weapons have no off state
 }
 
 public partial class PlayerStat { public float Value; }
@@ -311,7 +312,7 @@ public partial class SkinLibrary : ScriptableObject
 
 namespace Assets.Scripts.Data
 {
-    public enum EDwarf { Driller, Scout, Engineer, Gunner }
+    public enum EDwarf { Driller, Scout, Gunner }
 
     public partial class SkinData : ScriptableObject
     {
@@ -326,7 +327,7 @@ namespace Assets.Scripts.Data
 
 public enum EMissionType { Elimination, EggHunt }
 public enum EMainMissionType { None }
-public enum EBiomeType { Mines, Caves }
+public enum EBiomeType { Mines }
 
 public partial class LevelConfig : ScriptableObject { }
 
@@ -353,7 +354,12 @@ public partial class ChallengeData : ScriptableObject
 {
     public EMissionType MissionType;
     public bool DefaultUnlocked = true;
-    public bool IsContentAvailable(ChallengeManager cm) => true;
+    // Its content is there when one of the manager's challenge sets holds it.
+    public bool IsContentAvailable(ChallengeManager cm)
+    {
+        foreach (var set in cm.challengeDataSetCollection.ChallengeDataSet) foreach (var c in set.Data) if (c == this) return true;
+        return false;
+    }
 }
 
 public partial class ChallengeDataEndless : ChallengeData { public int MinHazIndex; }
@@ -366,7 +372,7 @@ public partial class ChallengeDataSet : ScriptableObject
     {
         get { foreach (var c in Data) if (c.MissionType == EMissionType.Elimination) return true; return false; }
     }
-    public bool IsAvailable() => true;
+    public bool IsAvailable() { foreach (var c in Data) if (c.DefaultUnlocked) return true; return false; }   // one challenge unlocked
 }
 
 public partial class ChallengeDataSetCollection : ScriptableObject
@@ -416,11 +422,8 @@ public partial class RunSettingsManager : MonoBehaviour
         var mines = Data<BiomeLevelData>("Biome_Mines");
         mines.BiomeType = EBiomeType.Mines; mines.RefName = "mines";
         mines.LevelConfigs = new[] { Data<LevelConfig>("Mines_A"), Data<LevelConfig>("Mines_B"), Data<LevelConfig>("Mines_C") };
-        var caves = Data<BiomeLevelData>("Biome_Caves");
-        caves.BiomeType = EBiomeType.Caves; caves.RefName = "caves";
-        caves.LevelConfigs = new[] { Data<LevelConfig>("Caves_A"), Data<LevelConfig>("Caves_B") };
         biomeLevelDataCollection = Data<BiomeLevelDataCollection>("Biomes");
-        biomeLevelDataCollection.Data = new[] { mines, caves };
+        biomeLevelDataCollection.Data = new[] { mines };
 
         var endless = Data<ChallengeDataEndless>("Endless_Elimination");
         endless.MinHazIndex = 1;
@@ -462,16 +465,10 @@ public partial class RunStateManager : MonoBehaviour
     }
 }
 
-/// <summary>The mission handler that places the stage's cocoons.</summary>
+/// <summary>The mission handler that places the stage's cocoons (the stand-in's stages have none).</summary>
 public partial class MHandlerSpawnCocoons : MonoBehaviour
 {
-    public readonly List<Vector3> cocoons = new List<Vector3>();
-
-    public void OnStageBegin()
-    {
-        cocoons.Clear();
-        for (int i = 0; i < 3; i++) cocoons.Add(new Vector3(UnityEngine.Random.Range(-30f, 30f), 0f, UnityEngine.Random.Range(-30f, 30f)));
-    }
+    public void OnStageBegin() { }
 }
 
 public partial class UIManager : MonoBehaviour
@@ -481,5 +478,3 @@ public partial class UIManager : MonoBehaviour
     /// <summary>The main menu's START.</summary>
     public void OnStartGameButton() => gc.StartRun();
 }
-
-public partial class CoreGameEvents { }

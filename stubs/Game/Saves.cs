@@ -92,7 +92,6 @@ namespace Cysharp.Threading.Tasks
     public partial class UniTask<T> : Il2CppSystem.Object
     {
         public T Result;
-        public UniTask() { }
         public UniTask(T result) { Result = result; }
     }
 }

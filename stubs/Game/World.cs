@@ -11,7 +11,6 @@ public partial class MapGenerator : MonoBehaviour
 {
     public const int Size = 12;
     public readonly Dictionary<(int x, int y), MineableBlock> blocks = new();
-    public readonly HashSet<(int x, int y)> pickupIcons = new(); // crates the minimap still shows
     public int destroyedBlocks;
     GameObject _root;
 
@@ -23,7 +22,6 @@ public partial class MapGenerator : MonoBehaviour
             Destroy(_root);
         }
         blocks.Clear();
-        pickupIcons.Clear();
         destroyedBlocks = 0;
         _root = new GameObject("Map");
         for (int x = 0; x < Size; x++)
@@ -40,8 +38,7 @@ public partial class MapGenerator : MonoBehaviour
         foreach (var (x, y) in new[] { (2, 2), (9, 9) })
         {
             var lp = Child("LevelPickup", new Vector3(x, 0f, y)).AddComponent<LevelPickup>();
-            lp.map = this; lp.X = x; lp.Y = y;
-            pickupIcons.Add((x, y));
+            lp.X = x; lp.Y = y;
         }
         foreach (var p in new[] { new Vector3(4f, 0f, 8f), new Vector3(8f, 0f, 4f) }) Child("MapEggSack", p).AddComponent<MapEggSack>();
         Child("PointExtraction", new Vector3(6f, 0f, 6f)).AddComponent<PointExtractionHandler>();
@@ -63,8 +60,8 @@ public partial class MapGenerator : MonoBehaviour
     // A block (or a regenerating block's layer) broke: its cell opened.
     public void BlockDestroyed(MineableBlock block) => destroyedBlocks++;
 
-    // A crate at cell (x, y) was opened: the minimap drops its icon.
-    public void OnPickupActivated(int x, int y) => pickupIcons.Remove((x, y));
+    // A crate at cell (x, y) was opened: the minimap drops its icon (the stand-in's minimap shows no crates).
+    public void OnPickupActivated(int x, int y) { }
 
     // Places an activation zone at pos; its radius grows with size.
     public ActivationZone PlaceActivationZone(Vector3 pos, int variant, int size, ActivationZone.ERewardType rewardType)
@@ -84,7 +81,6 @@ public partial class MineableBlock : MonoBehaviour
     public MapGenerator map;
     public int x, y;
     public double life, maxLife;
-    public int cracks;
 
     public void Setup(MapGenerator map, float maxLife, int x, int y)
     {
@@ -96,13 +92,12 @@ public partial class MineableBlock : MonoBehaviour
     {
         if (life <= 0) return;
         life -= damage;
-        UpdateCracks();
         if (life <= 0) OnLifeDepleted();
     }
 
     protected virtual void OnLifeDepleted() => Die(true, true, true);
 
-    public void UpdateCracks() => cracks = life >= maxLife ? 0 : (int)Math.Ceiling((1 - Math.Max(0, life) / maxLife) * 3);
+    public void UpdateCracks() { }   // the stand-in draws no cracks
 
     public void Die(bool spawnPickup, bool playEffects, bool notifyMap)
     {
@@ -142,7 +137,6 @@ public partial class RegeneratingRockBlock : RockBlock
         if (spawnPickup) PickupSpawner.SpawnAlienEgg(transform.position);
         life = maxLife;
         if (map != null) map.BlockDestroyed(this);
-        UpdateCracks();
     }
 }
 
@@ -168,7 +162,6 @@ public partial class LevelPickup : MonoBehaviour
     public enum EState { eWaitingForPlayer, eCollected, eRecalled }
     public EState state;
     public int X, Y;
-    public MapGenerator map;
 
     public void OnTriggerEnter(Collider other)
     {
@@ -178,7 +171,6 @@ public partial class LevelPickup : MonoBehaviour
     public void DoPickup()
     {
         state = EState.eCollected;
-        if (map != null) map.OnPickupActivated(X, Y);
         var tracker = FindFirstObjectByType<LevelObjectiveTracker>();
         if (tracker != null) tracker.OnLevelPickupCollected(this);
     }
@@ -208,7 +200,7 @@ public partial class ActivationZone : MonoBehaviour
     }
 }
 
-// Lands at a spot; the player steps in (Landing -> Idle), it waits open, and lifts off when the player leaves it.
+// Lands at a spot; once the player has stepped in (Landing -> Idle) it opens (eOpened), then lifts off.
 public partial class SupplyPod : MonoBehaviour
 {
     public enum EState { Landing, Idle, eWaitingAccess, eOpened }
@@ -469,7 +461,6 @@ public partial class ExplosionHandler : MonoBehaviour
     {
         var vfx = Vfx.SpawnVFX((overrideVfx != null ? overrideVfx : GetVFXPrefab(damageType)).gameObject, 5);
         vfx.transform.position = position;
-        vfx.SetRadiusProperty(radius);
         vfx.Play();
     }
 
@@ -524,7 +515,6 @@ namespace Assets.Scripts.VFXSystem
     // A visual effect: a prefab (inactive) or a playing copy, gone two seconds after it starts.
     public partial class VFXAssetGeneric : MonoBehaviour
     {
-        public float radius;
         float _endAt = float.MaxValue;
 
         public static VFXAssetGeneric Prefab(string name)
@@ -534,7 +524,7 @@ namespace Assets.Scripts.VFXSystem
             return go.AddComponent<VFXAssetGeneric>();
         }
 
-        public void SetRadiusProperty(float r) => radius = r;
+        public void SetRadiusProperty(float r) { }   // the stand-in draws nothing
         public void Play() => _endAt = Time.time + 2f;
         void Update() { if (Time.time >= _endAt) Destroy(gameObject); }
     }

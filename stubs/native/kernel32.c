@@ -11,37 +11,33 @@
 
 #define EXPORT __attribute__((visibility("default")))
 
-static char want[3][256];
+static char want[256];
 static const char *found;
 
 static int match(struct dl_phdr_info *info, size_t size, void *data)
 {
     const char *base = strrchr(info->dlpi_name, '/');
     base = base ? base + 1 : info->dlpi_name;
-    for (int i = 0; i < 3; i++)
-        if (strcmp(base, want[i]) == 0) { found = info->dlpi_name; return 1; }
+    if (strcmp(base, want) == 0) { found = info->dlpi_name; return 1; }
     return 0;
 }
 
-// The handle of an already mapped module ("x.dll" is mapped here as libx.so, x.so or x.dll.so), 0 when it is not.
+// The handle of an already mapped module ("x.dll" is mapped here as libx.so), 0 when it is not.
 EXPORT void *GetModuleHandleW(const uint16_t *wname)
 {
     char n[200];
     int i = 0;
-    if (!wname) return dlopen(NULL, RTLD_LAZY);
     for (; wname[i] && i < 199; i++) n[i] = (char)wname[i];
     n[i] = 0;
     char *dot = strrchr(n, '.');
     if (dot && strcasecmp(dot, ".dll") == 0) *dot = 0;
-    snprintf(want[0], 256, "lib%s.so", n);
-    snprintf(want[1], 256, "%s.so", n);
-    snprintf(want[2], 256, "%s.dll.so", n);
+    snprintf(want, sizeof want, "lib%s.so", n);
     found = NULL;
     dl_iterate_phdr(match, NULL);
     return found ? dlopen(found, RTLD_LAZY | RTLD_NOLOAD) : NULL;
 }
 
-EXPORT void *GlobalAlloc(uint32_t flags, size_t bytes) { return (flags & 0x40) ? calloc(1, bytes ? bytes : 1) : malloc(bytes ? bytes : 1); }
+EXPORT void *GlobalAlloc(uint32_t flags, size_t bytes) { return malloc(bytes ? bytes : 1); }
 EXPORT void *GlobalLock(void *h) { return h; }
 EXPORT int GlobalUnlock(void *h) { return 0; } // 0: no lock left
 EXPORT void *GlobalFree(void *h) { free(h); return NULL; }

@@ -431,7 +431,6 @@ typedef struct { u64 id; int state; } peer_t; // state 1: session open, 2: reque
 static peer_t peers[MAX_PEERS];
 static msg_t *queue;
 static void (*session_request)(ident_t *);
-static int64_t numbered;
 
 static peer_t *peer(u64 id, int add)
 {
@@ -493,7 +492,6 @@ EXPORT int SteamAPI_ISteamNetworkingMessages_ReceiveMessagesOnChannel(void *self
         memcpy(m->data, buf + 12, m->size);
         memcpy(&m->channel, buf + 8, 4);
         SteamAPI_SteamNetworkingIdentity_SetSteamID64(&m->peer, from);
-        m->number = ++numbered;
         msg_t **tail = &queue;
         while (*tail) tail = &(*tail)->next;
         *tail = m;

@@ -8,7 +8,6 @@
 #include <string.h>
 #include <sys/file.h>
 #include <sys/stat.h>
-#include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
 enum { CF_UNICODETEXT = 13 };
@@ -49,7 +48,8 @@ EXPORT int EmptyClipboard(void)
 {
     free(owned);
     owned = NULL;
-    return truncate(file, 0) == 0 || fclose(fopen(file, "w")) == 0;
+    FILE *f = fopen(file, "w");
+    return f && fclose(f) == 0;
 }
 
 // Takes ownership of h (UTF-16 text up to its NUL) and writes it to the shared clipboard.

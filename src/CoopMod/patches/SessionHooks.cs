@@ -19,7 +19,7 @@ namespace DRGSMultiplayer.Patches
         }
     }
 
-    // The run is over: the session forgets its seed and proxies.
+    // The run is over: the session tells its peers and forgets its seed and proxies.
     [HarmonyPatch(typeof(GameController), nameof(GameController.OnCoreRunEnd))]
     internal static class Session_OnCoreRunEnd
     {

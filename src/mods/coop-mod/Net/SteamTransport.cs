@@ -133,6 +133,7 @@ internal sealed class SteamTransport : ITransport
                     Marshal.Copy(*(IntPtr*)msgs[i], data, 0, data.Length);
                     if (from != 0) onPacket(from, data);
                 }
+                catch (Exception e) { Plugin.Log.LogError("[net] steam packet: " + e); } // the rest of the batch still goes on
                 finally { SteamNative.SteamAPI_SteamNetworkingMessage_t_Release(msgs[i]); }
             }
         }

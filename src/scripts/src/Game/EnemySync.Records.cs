@@ -12,7 +12,7 @@ internal static partial class EnemySync
     static EnemySync() => ClassInjector.RegisterTypeInIl2Cpp<DummyPlayer>();
 
     // The Player put on target anchors and aim objects: enemies chase or aim at it in place of a remote dwarf.
-    private sealed class DummyPlayer : Player { }
+    private sealed class DummyPlayer : Player { public DummyPlayer(IntPtr ptr) : base(ptr) { } }
 
     // HOST: shares a live enemy with the clients (record, id, spawn entry). Returns whether it is now tracked.
     private static bool Track(Enemy e, EnemySpawner.EEnemyScaleMode scaleMode)

@@ -103,6 +103,18 @@ public class WorldTests : IClassFixture<WorldPair>
         Until(host, "zones: ", @"pods: $");
         Until(client, "zones: ", @"pods: $");
 
+        host.Send("zone"); // a second pod, the client the last to use it
+        Until(client, "zones: ", @"1:\(4\.0, 0\.0\) r=3 eWaiting");
+        client.Send("fill 1");
+        Until(host, "zones: ", @"pods: \(.*\) Landing");
+        Until(client, "zones: ", @"pods: \(.*\) Landing");
+        host.Send("usepod");
+        Until(host, "zones: ", @"pods: \(.*\) eOpened"); // the host's pod is ready to leave, the client's not yet
+        client.Send("usepod");
+        host.WaitFor("[world] host: pod #1 used by everybody, leaving");
+        Until(host, "zones: ", @"pods: $");
+        Until(client, "zones: ", @"pods: $");
+
         client.Send("pickup 9 9");
         client.WaitFor("pickup: crate 9,9 eWaitingForPlayer");
         Until(client, "map:", @"crates=\[2,2:eWaitingForPlayer 9,9:eCollected\]");

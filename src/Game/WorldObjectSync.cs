@@ -388,15 +388,17 @@ namespace DRGSMultiplayer.Game
             ApplyPodLeave(id);
         }
 
-        private static void ApplyPodLeave(int id)
+        /// <summary>False while the pod is there but not ready to leave yet.</summary>
+        private static bool ApplyPodLeave(int id)
         {
-            if (PodLeft.Contains(id)) return;
-            if (!PodById.TryGetValue(id, out SupplyPod pod) || !Alive(pod)) return;
-            if (pod.state != SupplyPod.EState.eWaitingAccess && pod.state != SupplyPod.EState.eOpened) return;
+            if (PodLeft.Contains(id)) return true;
+            if (!PodById.TryGetValue(id, out SupplyPod pod) || !Alive(pod)) return true;
+            if (pod.state != SupplyPod.EState.eWaitingAccess && pod.state != SupplyPod.EState.eOpened) return false;
             PodLeft.Add(id);
             ApplyDepth++;
             try { pod.OnSupplyPodExit(); }
             finally { ApplyDepth--; }
+            return true;
         }
 
         private static void HostTick()
@@ -691,7 +693,10 @@ namespace DRGSMultiplayer.Game
                     {
                         case MsgType.ZoneSpawn: ClientApplyZoneSpawn(m); break;
                         case MsgType.ZoneActivated: ClientApplyZoneActivated(m); break;
-                        case MsgType.PodLeave: ApplyPodLeave(m.Id); _stPodLeave++; break;
+                        case MsgType.PodLeave:
+                            if (ApplyPodLeave(m.Id)) _stPodLeave++;
+                            else Queue.Insert(i++, m); // stays until the pod is ready to leave
+                            break;
                         case MsgType.PickupTaken: ClientApplyTaken(m); break;
                         case MsgType.SackTrigger: ClientApplySack(m); break;
                     }

@@ -67,7 +67,7 @@ internal static class TerrainSync
     /// <summary>Edits during generation/fade/wrap-up are setting changes, not player mining.</summary>
     static bool Capturing
     {
-        get { var s = GameRefs.State; return !(s == GameController.EGameState.Spawned || s == GameController.EGameState.Running || s == GameController.EGameState.ZoneFinished); }
+        get { var s = GameRefs.State; return s == GameController.EGameState.Spawned || s == GameController.EGameState.Running || s == GameController.EGameState.ZoneFinished; }
     }
 
     // -------------------------------------------------------------------------

@@ -40,7 +40,7 @@ namespace DRGSMultiplayer.Game
         static readonly List<FxEvent> Out = new List<FxEvent>();
         static double _tokens = Burst;
         static double _lastRefill;
-        static readonly Dictionary<long, uint> KeyCache = new Dictionary<long, uint>();
+        static readonly Dictionary<(long, long), uint> KeyCache = new Dictionary<(long, long), uint>();
 
         static int _statSent, _statDroppedRate, _statRecv, _statSpawned, _statDroppedIn,
                    _statBeamUpd, _statDropAge, _statDropLive, _statDropTmpl;
@@ -79,7 +79,7 @@ namespace DRGSMultiplayer.Game
             var life = s.LifeTime;
             if (speed < 0.5f || dir.sqrMagnitude < 1e-6f) return;
             if (life <= 0.05f || life > 12.5f) life = 12.5f;
-            var ptr = p.Pointer.ToInt64();
+            var ptr = (p.Pointer.ToInt64(), s.Pointer.ToInt64()); // an address reused by another type has other settings
             if (!KeyCache.TryGetValue(ptr, out var key))
             {
                 var name = p.gameObject.name;
@@ -182,7 +182,7 @@ namespace DRGSMultiplayer.Game
             while (i < Out.Count)
             {
                 var start = i;
-                var size = 0;
+                var size = 16; // type byte, owner, time, stage, count
                 while (i < Out.Count && i - start < 200 && size + Out[i].WireSize() <= MaxPacketBytes)
                 {
                     size += Out[i].WireSize();

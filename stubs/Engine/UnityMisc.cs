@@ -266,6 +266,14 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject> { Op = op };
         }
 
+        /// <summary>Gives up a load: a pending one never completes, a done one no longer holds its result.</summary>
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
+        {
+            if (handle.Op == null) return;
+            Pending.Remove(handle.Op);
+            handle.Op.Result = null;
+        }
+
         internal static void Complete()
         {
             foreach (var op in Pending) { Assets.TryGetValue(op.Key?.ToString() ?? "", out op.Result); op.Done = true; }

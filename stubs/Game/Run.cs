@@ -13,7 +13,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 public partial class GameController : MonoBehaviour
 {
-    public enum EGameState { None = 0, MAIN_MENU = 0, SPLASH, OptionsMenu, HubTransition, Spawned, Running, InLevel, Playing = InLevel, LevelUp, Paused, InDropPod, DownAndOut, Shop, ZoneFinished, Victory, ShowingEndScreen }
+    public enum EGameState { None = 0, MAIN_MENU = 0, SPLASH, OptionsMenu, HubTransition, Spawned, InLevel, Playing = InLevel, Running = InLevel, LevelUp, Paused, InDropPod, DownAndOut, Shop, ZoneFinished, Victory, ShowingEndScreen }
 
     public EGameState State;
     public UIManager uiManager;

@@ -27,6 +27,7 @@ internal static partial class ProxyManager
             if (!Loads.TryGetValue(want.Key, out var ld)) Loads[want.Key] = ld = new SkinLoad { Data = sd };
             if (!ld.Started || ld.Failed)
             {
+                if (ld.Failed) Addressables.Release(ld.H);
                 ld.Started = true; ld.Failed = false;
                 ld.H = Addressables.LoadAssetAsync<GameObject>(sd.PrefabRef);
             }

@@ -140,7 +140,7 @@ namespace DRGSMultiplayer.Game
                 }
                 else if (!Net.IsHost)
                 {
-                    _local.Total = Net.Peers.Count + 1;   // keep the display roughly current between evaluations
+                    Participants(Tmp); _local.Total = Tmp.Count;   // keep the display roughly current between evaluations
                 }
             }
 

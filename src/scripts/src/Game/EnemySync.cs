@@ -60,7 +60,7 @@ internal static partial class EnemySync
         _bSpawn = new(MsgType.EnemySpawn, 24);
         _bResync = new(MsgType.EnemySpawn, 24);
         _bSnap = new(MsgType.EnemySnap, 10);
-        _bGone = new(MsgType.EnemyGone, 4);
+        _bGone = new(MsgType.EnemyGone, 5);
         _bHp = new(MsgType.EnemyHp, 6);
         _bHit = new(MsgType.EnemyHitReq, 13);
         _bKnock = new(MsgType.EnemyKnockReq, 26);

@@ -12,7 +12,7 @@ public class NetTests
     {
         public readonly LoopbackTransport T;
         readonly List<byte[]> _got = new();
-        public Client(int port) { T = LoopbackTransport.Create(host: false, portStart: port); }
+        public Client(int port) { T = LoopbackTransport.Create(host: false, hostPort: port); }
         public void Say(byte[] pkt) => Assert.True(T.Send(1, pkt, true, out _));
         public void Hello(string version, string name) => Say(Packet.Build(MsgType.Hello, w => { w.Write(version); w.Write(name); }));
         public BinaryReader Expect(MsgType type, double seconds = 3)
@@ -105,7 +105,7 @@ public class NetTests
         TestHost.Load();
         var net = NetManager.Instance;
         NetManager.LocalPort = TestHost.FreePort();
-        var host = LoopbackTransport.Create(host: true, portStart: NetManager.LocalPort);
+        var host = LoopbackTransport.Create(host: true, hostPort: NetManager.LocalPort);
         try
         {
             net.JoinLocal();

@@ -1834,7 +1834,7 @@ internal static partial class EnemySync
     private static readonly List<(IntPtr, bool)> HostLoot = [];
     private static int _hostLootSent;
     private const int SkillHandlerBase = 128;
-    private const byte SkillFireballFan = 1, SkillGroundSpike = 2;
+    internal const byte SkillFireballFan = 1, SkillGroundSpike = 2;
 
     private sealed class Anchor
     {

@@ -9,12 +9,7 @@ namespace DRGSMultiplayer.Net
         public const string DataKey = "drgsmp";
         public static int MaxMembers = 4;
 
-        private const string Version = "0.1.0";
         private const string NoLobbyStatus = "Not in a lobby";
-        private const int LobbyTypeFriendsOnly = 1;
-        private const int FriendFlagImmediate = 4;
-        private const int LobbyCreatedCallback = 513;
-        private const int LobbyEnterCallback = 504;
         private const int LobbyCreatedSize = 16;
         private const int LobbyEnterSize = 24;
         private const int ResultBufferSize = 64;
@@ -54,7 +49,7 @@ namespace DRGSMultiplayer.Net
         {
             if (!SteamCtx.Ready || Busy || InLobby) return;
             LastError = null;
-            _call = SteamNative.SteamAPI_ISteamMatchmaking_CreateLobby(SteamCtx.Matchmaking, LobbyTypeFriendsOnly, MaxMembers);
+            _call = SteamNative.SteamAPI_ISteamMatchmaking_CreateLobby(SteamCtx.Matchmaking, SteamNative.LobbyTypeFriendsOnly, MaxMembers);
             _pending = Pending.Create;
             Status = "Creating lobby...";
             Plugin.Log.LogInfo("[lobby] CreateLobby call " + _call);
@@ -144,7 +139,7 @@ namespace DRGSMultiplayer.Net
             for (int i = 0; i < ResultBufferSize; i++) buf[i] = 0;
 
             bool create = kind == Pending.Create;
-            int callback = create ? LobbyCreatedCallback : LobbyEnterCallback;
+            int callback = create ? SteamNative.CbLobbyCreated : SteamNative.CbLobbyEnter;
             int size = create ? LobbyCreatedSize : LobbyEnterSize;
 
             bool ok = SteamNative.SteamAPI_ISteamUtils_GetAPICallResult(SteamCtx.Utils, _call, buf, size, callback, out failed);
@@ -168,7 +163,7 @@ namespace DRGSMultiplayer.Net
                 }
 
                 LobbyId = created;
-                SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyData(SteamCtx.Matchmaking, created, DataKey, Version);
+                SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyData(SteamCtx.Matchmaking, created, DataKey, Plugin.Version);
                 SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyData(SteamCtx.Matchmaking, created, "host_name", SteamCtx.LocalName);
                 SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyJoinable(SteamCtx.Matchmaking, created, true);
                 Status = "Hosting lobby " + created;
@@ -189,11 +184,11 @@ namespace DRGSMultiplayer.Net
 
             LobbyId = joined;
             string hostVersion = GetData(joined, DataKey);
-            if (hostVersion != Version)
+            if (hostVersion != Plugin.Version)
             {
                 string msg = string.IsNullOrEmpty(hostVersion)
                     ? "That lobby is not a DRGS Multiplayer lobby"
-                    : "Mod version mismatch (host " + hostVersion + ", you " + Version + ")";
+                    : "Mod version mismatch (host " + hostVersion + ", you " + Plugin.Version + ")";
                 Leave();
                 Fail(msg);
                 return;
@@ -227,7 +222,7 @@ namespace DRGSMultiplayer.Net
         {
             _pending = Pending.None;
             LastError = msg;
-            Status = InLobby ? Status : NoLobbyStatus;
+            if (!InLobby) Status = NoLobbyStatus;
             Plugin.Log.LogWarning("[lobby] " + msg);
             Failed?.Invoke(msg);
         }
@@ -246,11 +241,11 @@ namespace DRGSMultiplayer.Net
         private unsafe void RefreshFriendLobbies()
         {
             FriendLobbies.Clear();
-            int friendCount = SteamNative.SteamAPI_ISteamFriends_GetFriendCount(SteamCtx.Friends, FriendFlagImmediate);
+            int friendCount = SteamNative.SteamAPI_ISteamFriends_GetFriendCount(SteamCtx.Friends, SteamNative.FriendFlagImmediate);
             byte* info = stackalloc byte[GameInfoSize];
             for (int i = 0; i < friendCount; i++)
             {
-                ulong friend = SteamNative.SteamAPI_ISteamFriends_GetFriendByIndex(SteamCtx.Friends, i, FriendFlagImmediate);
+                ulong friend = SteamNative.SteamAPI_ISteamFriends_GetFriendByIndex(SteamCtx.Friends, i, SteamNative.FriendFlagImmediate);
                 for (int j = 0; j < GameInfoSize; j++) info[j] = 0;
                 if (!SteamNative.SteamAPI_ISteamFriends_GetFriendGamePlayed(SteamCtx.Friends, friend, info)) continue;
 

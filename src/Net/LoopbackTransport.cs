@@ -30,10 +30,10 @@ public sealed class LoopbackTransport : ITransport
         Port = ((IPEndPoint)sock.LocalEndPoint).Port;
     }
 
-    public static LoopbackTransport Create(bool host, int portStart)
+    public static LoopbackTransport Create(bool host, int hostPort)
     {
         var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        int port = host ? portStart : 0;
+        int port = host ? hostPort : 0;
         try { s.Bind(new IPEndPoint(IPAddress.Loopback, port)); }
         catch (SocketException e)
         {
@@ -43,7 +43,7 @@ public sealed class LoopbackTransport : ITransport
         s.Blocking = false;
         s.ReceiveBufferSize = 1 << 20;
         Plugin.Log.LogInfo($"[loop] {(host ? "host" : "client")} bound 127.0.0.1:{((IPEndPoint)s.LocalEndPoint).Port}");
-        return new LoopbackTransport(s, host, portStart);
+        return new LoopbackTransport(s, host, hostPort);
     }
 
     // Loopback datagrams are not lost short of a full buffer, so both kinds go the same way.

@@ -31,7 +31,7 @@ public sealed class NetManager
     readonly SteamTransport _steam = new SteamTransport();
     LoopbackTransport _loop;
     private bool _autoSuppressed;
-    ITransport T => (ITransport)(_loop ?? (ITransport)_steam);
+    ITransport Transport => _loop ?? (ITransport)_steam;
 
     double _autoNext = -1;
     // Auto-instance bootstrap: instance 1 hosts on loopback, every other index joins it.
@@ -49,7 +49,7 @@ public sealed class NetManager
     public static int InstanceIndex => Plugin.InstanceIndex;
     public static int LocalPort { get => LoopbackTransport.DefaultPort; set => LoopbackTransport.DefaultPort = value; }
     readonly List<(double Due, ulong Id)> _pendingClose = new();
-    readonly List<ulong> _tmpIds = new();
+    readonly List<ulong> _dropIds = new();
 
     public int PacketsIn, PacketsOut;
     public long BytesIn, BytesOut;
@@ -98,9 +98,9 @@ public sealed class NetManager
     {
         if (State != NetState.Offline) return;
         LastError = null;
-        try { _loop = LoopbackTransport.Create(host: true, portStart: LocalPort); }
+        try { _loop = LoopbackTransport.Create(host: true, hostPort: LocalPort); }
         catch (Exception e) { LastError = "Loopback host failed: " + e.Message; Plugin.Log.LogWarning("[loop] " + LastError); return; }
-        HostId = 1;
+        HostId = LoopbackTransport.HostLocalId;
         SetState(NetState.Hosting);
         Plugin.Log.LogInfo($"[net] hosting (loopback) on 127.0.0.1:{_loop.Port} as {LocalId}");
         OnConnected?.Invoke();
@@ -110,9 +110,9 @@ public sealed class NetManager
     {
         if (State != NetState.Offline) return;
         LastError = null;
-        try { _loop = LoopbackTransport.Create(host: false, portStart: LocalPort); }
+        try { _loop = LoopbackTransport.Create(host: false, hostPort: LocalPort); }
         catch (Exception e) { LastError = "Loopback join failed: " + e.Message; Plugin.Log.LogWarning("[loop] " + LastError); return; }
-        HostId = 1;
+        HostId = LoopbackTransport.HostLocalId;
         Peers[HostId] = new Peer { Id = HostId, Name = "Local-Host", LastSeen = Now, Direct = true };
         SetState(NetState.Handshaking);
         _handshakeDeadline = Now + HandshakeTimeoutSeconds;
@@ -128,11 +128,11 @@ public sealed class NetManager
 
     // ---------------- send ----------------
 
-    public bool Send(ulong steamId, byte[] data, bool reliable = true)
+    public bool Send(ulong id, byte[] data, bool reliable = true)
     {
         if (_loop == null && !SteamCtx.Ready) return false;
-        if (steamId == 0 || data == null || data.Length == 0) return false;
-        if (!T.Send(steamId, data, reliable, out var err))
+        if (id == 0 || data == null || data.Length == 0) return false;
+        if (!Transport.Send(id, data, reliable, out var err))
         {
             if (err != null) LastError = err;
             return false;
@@ -170,7 +170,7 @@ public sealed class NetManager
                 if (!steamReady) return;
                 Lobby.Poll(now);
             }
-            T.Pump(OnPacket);
+            Transport.Pump(OnPacket);
             Tick(now);
         }
         catch (Exception e) { Plugin.Log.LogError("[net] Poll error: " + e); }
@@ -220,9 +220,9 @@ public sealed class NetManager
     {
         if (State == NetState.Hosting)
         {
-            _tmpIds.Clear();
-            foreach (var kv in Peers) if (!Lobby.Members.Contains(kv.Key)) _tmpIds.Add(kv.Key);
-            foreach (var id in _tmpIds) RemovePeer(id, notifyPeer: true);
+            _dropIds.Clear();
+            foreach (var kv in Peers) if (!Lobby.Members.Contains(kv.Key)) _dropIds.Add(kv.Key);
+            foreach (var id in _dropIds) RemovePeer(id, notifyPeer: true);
         }
         else if (State == NetState.Handshaking || State == NetState.Connected)
         {
@@ -238,7 +238,7 @@ public sealed class NetManager
     void Tick(double now)
     {
         for (int i = _pendingClose.Count - 1; i >= 0; i--)
-            if (now >= _pendingClose[i].Due) { T.ClosePeer(_pendingClose[i].Id); _pendingClose.RemoveAt(i); }
+            if (now >= _pendingClose[i].Due) { Transport.ClosePeer(_pendingClose[i].Id); _pendingClose.RemoveAt(i); }
 
         switch (State)
         {
@@ -246,7 +246,7 @@ public sealed class NetManager
                 if (now >= _nextHello)
                 {
                     _nextHello = now + 1.0;
-                    Send(HostId, Packet.Build(MsgType.Hello, w => { w.Write("0.1.0"); w.Write(LocalName); }), true);
+                    Send(HostId, Packet.Build(MsgType.Hello, w => { w.Write(Plugin.Version); w.Write(LocalName); }), true);
                 }
                 if (now > _handshakeDeadline) { Disconnect("Host did not answer (handshake timeout)", true); return; }
                 break;
@@ -255,9 +255,9 @@ public sealed class NetManager
                 if (now >= _nextHeartbeat) { _nextHeartbeat = now + HeartbeatInterval; Send(HostId, Packet.Build(MsgType.Heartbeat), false); }
                 break;
             case NetState.Hosting:
-                _tmpIds.Clear();
-                foreach (var kv in Peers) if (now - kv.Value.LastSeen > TimeoutSeconds) _tmpIds.Add(kv.Key);
-                foreach (var id in _tmpIds) RemovePeer(id, notifyPeer: true);
+                _dropIds.Clear();
+                foreach (var kv in Peers) if (now - kv.Value.LastSeen > TimeoutSeconds) _dropIds.Add(kv.Key);
+                foreach (var id in _dropIds) RemovePeer(id, notifyPeer: true);
                 if (now >= _nextHeartbeat)
                 {
                     _nextHeartbeat = now + HeartbeatInterval;
@@ -337,10 +337,10 @@ public sealed class NetManager
         var name = r.ReadString();
         if (from == LocalId) return;
         if (_loop == null && !Lobby.IsMember(from)) return; // not in our lobby
-        if (ver != "0.1.0")
+        if (ver != Plugin.Version)
         {
-            Plugin.Log.LogWarning($"[net] rejecting {name} ({from}): version {ver} != 0.1.0");
-            Send(from, Packet.Build(MsgType.Disconnect, w => w.Write($"Version mismatch (host {"0.1.0"}, you {ver})")), true);
+            Plugin.Log.LogWarning($"[net] rejecting {name} ({from}): version {ver} != {Plugin.Version}");
+            Send(from, Packet.Build(MsgType.Disconnect, w => w.Write($"Version mismatch (host {Plugin.Version}, you {ver})")), true);
             _pendingClose.Add((Now + 1.0, from));
             return;
         }
@@ -361,7 +361,7 @@ public sealed class NetManager
         // Welcome + full roster (everyone except the new person).
         var welcome = Packet.Build(MsgType.Welcome, w =>
         {
-            w.Write("0.1.0");
+            w.Write(Plugin.Version);
             w.Write(LocalName);
             int count = 0; foreach (var kv in Peers) if (kv.Key != from) count++;
             w.Write((byte)count);
@@ -383,7 +383,7 @@ public sealed class NetManager
         var ver = r.ReadString();
         var hostName = r.ReadString();
         int count = r.ReadByte();
-        if (ver != "0.1.0") { Disconnect($"Version mismatch (host {ver}, you {"0.1.0"})", true); return; }
+        if (ver != Plugin.Version) { Disconnect($"Version mismatch (host {ver}, you {Plugin.Version})", true); return; }
 
         if (Peers.TryGetValue(HostId, out var h)) { h.Name = hostName; h.LastSeen = Now; }
 

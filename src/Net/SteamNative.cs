@@ -14,8 +14,8 @@ namespace DRGSMultiplayer.Net;
 /// </summary>
 internal static class SteamNative
 {
-    private const string D = "steam_api64";
-    private const CallingConvention C = CallingConvention.Cdecl;
+    private const string Dll = "steam_api64";
+    private const CallingConvention Cdecl = CallingConvention.Cdecl;
 
     // ---- struct / enum constants ----
     // Size of a SteamNetworkingIdentity.
@@ -36,62 +36,62 @@ internal static class SteamNative
     private static extern IntPtr GetModuleHandleW(string name);
 
     // ---- singleton getters ----
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_SteamUser_v021();
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_SteamFriends_v017();
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_SteamMatchmaking_v009();
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_SteamUtils_v010();
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_SteamNetworkingMessages_SteamAPI_v002();
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_SteamNetworkingUtils_SteamAPI_v004();
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_SteamUser_v021();
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_SteamFriends_v017();
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_SteamMatchmaking_v009();
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_SteamUtils_v010();
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_SteamNetworkingMessages_SteamAPI_v002();
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_SteamNetworkingUtils_SteamAPI_v004();
 
     // ---- steam user / utils ----
-    [DllImport(D, CallingConvention = C)] public static extern ulong SteamAPI_ISteamUser_GetSteamID(IntPtr self);
-    [DllImport(D, CallingConvention = C)] public static extern uint SteamAPI_ISteamUtils_GetAppID(IntPtr self);
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamUtils_IsAPICallCompleted(IntPtr self, ulong hCall, [MarshalAs(UnmanagedType.I1)] out bool failed);
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern unsafe bool SteamAPI_ISteamUtils_GetAPICallResult(IntPtr self, ulong hCall, void* pCallback, int cubCallback, int iCallbackExpected, [MarshalAs(UnmanagedType.I1)] out bool failed);
-    [DllImport(D, CallingConvention = C)] public static extern int SteamAPI_ISteamUtils_GetAPICallFailureReason(IntPtr self, ulong hCall);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern ulong SteamAPI_ISteamUser_GetSteamID(IntPtr self);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern uint SteamAPI_ISteamUtils_GetAppID(IntPtr self);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamUtils_IsAPICallCompleted(IntPtr self, ulong hCall, [MarshalAs(UnmanagedType.I1)] out bool failed);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern unsafe bool SteamAPI_ISteamUtils_GetAPICallResult(IntPtr self, ulong hCall, void* pCallback, int cubCallback, int iCallbackExpected, [MarshalAs(UnmanagedType.I1)] out bool failed);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern int SteamAPI_ISteamUtils_GetAPICallFailureReason(IntPtr self, ulong hCall);
 
     // ---- friends ----
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_ISteamFriends_GetPersonaName(IntPtr self);
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_ISteamFriends_GetFriendPersonaName(IntPtr self, ulong id);
-    [DllImport(D, CallingConvention = C)] public static extern int SteamAPI_ISteamFriends_GetFriendCount(IntPtr self, int flags);
-    [DllImport(D, CallingConvention = C)] public static extern ulong SteamAPI_ISteamFriends_GetFriendByIndex(IntPtr self, int index, int flags);
-    [DllImport(D, CallingConvention = C)] public static extern int SteamAPI_ISteamFriends_GetFriendRelationship(IntPtr self, ulong id);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_ISteamFriends_GetPersonaName(IntPtr self);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_ISteamFriends_GetFriendPersonaName(IntPtr self, ulong id);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern int SteamAPI_ISteamFriends_GetFriendCount(IntPtr self, int flags);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern ulong SteamAPI_ISteamFriends_GetFriendByIndex(IntPtr self, int index, int flags);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern int SteamAPI_ISteamFriends_GetFriendRelationship(IntPtr self, ulong id);
     // pFriendGameInfo points to a caller-supplied FriendGameInfo_t buffer.
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)]
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)]
     public static extern unsafe bool SteamAPI_ISteamFriends_GetFriendGamePlayed(IntPtr self, ulong id, void* pFriendGameInfo);
 
     // ---- matchmaking ----
-    [DllImport(D, CallingConvention = C)] public static extern ulong SteamAPI_ISteamMatchmaking_CreateLobby(IntPtr self, int lobbyType, int maxMembers);
-    [DllImport(D, CallingConvention = C)] public static extern ulong SteamAPI_ISteamMatchmaking_JoinLobby(IntPtr self, ulong lobby);
-    [DllImport(D, CallingConvention = C)] public static extern void SteamAPI_ISteamMatchmaking_LeaveLobby(IntPtr self, ulong lobby);
-    [DllImport(D, CallingConvention = C)] public static extern int SteamAPI_ISteamMatchmaking_GetNumLobbyMembers(IntPtr self, ulong lobby);
-    [DllImport(D, CallingConvention = C)] public static extern ulong SteamAPI_ISteamMatchmaking_GetLobbyMemberByIndex(IntPtr self, ulong lobby, int index);
-    [DllImport(D, CallingConvention = C)] public static extern ulong SteamAPI_ISteamMatchmaking_GetLobbyOwner(IntPtr self, ulong lobby);
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamMatchmaking_SetLobbyData(IntPtr self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, [MarshalAs(UnmanagedType.LPUTF8Str)] string value);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern ulong SteamAPI_ISteamMatchmaking_CreateLobby(IntPtr self, int lobbyType, int maxMembers);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern ulong SteamAPI_ISteamMatchmaking_JoinLobby(IntPtr self, ulong lobby);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern void SteamAPI_ISteamMatchmaking_LeaveLobby(IntPtr self, ulong lobby);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern int SteamAPI_ISteamMatchmaking_GetNumLobbyMembers(IntPtr self, ulong lobby);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern ulong SteamAPI_ISteamMatchmaking_GetLobbyMemberByIndex(IntPtr self, ulong lobby, int index);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern ulong SteamAPI_ISteamMatchmaking_GetLobbyOwner(IntPtr self, ulong lobby);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamMatchmaking_SetLobbyData(IntPtr self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, [MarshalAs(UnmanagedType.LPUTF8Str)] string value);
     // Returns a pointer into Steam-owned storage — read with Str.
-    [DllImport(D, CallingConvention = C)] public static extern IntPtr SteamAPI_ISteamMatchmaking_GetLobbyData(IntPtr self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamMatchmaking_SetLobbyJoinable(IntPtr self, ulong lobby, [MarshalAs(UnmanagedType.I1)] bool joinable);
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamMatchmaking_RequestLobbyData(IntPtr self, ulong lobby);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern IntPtr SteamAPI_ISteamMatchmaking_GetLobbyData(IntPtr self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamMatchmaking_SetLobbyJoinable(IntPtr self, ulong lobby, [MarshalAs(UnmanagedType.I1)] bool joinable);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern bool SteamAPI_ISteamMatchmaking_RequestLobbyData(IntPtr self, ulong lobby);
 
     // ---- networking messages + sockets ----
-    [DllImport(D, CallingConvention = C)]
+    [DllImport(Dll, CallingConvention = Cdecl)]
     public static extern unsafe int SteamAPI_ISteamNetworkingMessages_SendMessageToUser(IntPtr self, void* identity, void* data, uint cb, int sendFlags, int remoteChannel);
 
     // Receive fills Steam-owned message structs into a caller-supplied pointer array;
     // each must be handed back via SteamNetworkingMessage_t_Release (after reading).
-    [DllImport(D, CallingConvention = C)]
+    [DllImport(Dll, CallingConvention = Cdecl)]
     public static extern unsafe int SteamAPI_ISteamNetworkingMessages_ReceiveMessagesOnChannel(IntPtr self, int localChannel, IntPtr* outMessages, int maxMessages);
 
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern unsafe bool SteamAPI_ISteamNetworkingMessages_AcceptSessionWithUser(IntPtr self, void* identity);
-    [DllImport(D, CallingConvention = C)] [return: MarshalAs(UnmanagedType.I1)] public static extern unsafe bool SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(IntPtr self, void* identity);
-    [DllImport(D, CallingConvention = C)] public static extern void SteamAPI_SteamNetworkingMessage_t_Release(IntPtr msg);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern unsafe bool SteamAPI_ISteamNetworkingMessages_AcceptSessionWithUser(IntPtr self, void* identity);
+    [DllImport(Dll, CallingConvention = Cdecl)] [return: MarshalAs(UnmanagedType.I1)] public static extern unsafe bool SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(IntPtr self, void* identity);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern void SteamAPI_SteamNetworkingMessage_t_Release(IntPtr msg);
 
-    [DllImport(D, CallingConvention = C)] public static extern void SteamAPI_ISteamNetworkingUtils_SetGlobalCallback_MessagesSessionRequest(IntPtr self, IntPtr fnCallback);
-    [DllImport(D, CallingConvention = C)] public static extern void SteamAPI_ISteamNetworkingUtils_InitRelayNetworkAccess(IntPtr self);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern void SteamAPI_ISteamNetworkingUtils_SetGlobalCallback_MessagesSessionRequest(IntPtr self, IntPtr fnCallback);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern void SteamAPI_ISteamNetworkingUtils_InitRelayNetworkAccess(IntPtr self);
 
-    [DllImport(D, CallingConvention = C)] public static extern unsafe void SteamAPI_SteamNetworkingIdentity_Clear(void* identity);
-    [DllImport(D, CallingConvention = C)] public static extern unsafe void SteamAPI_SteamNetworkingIdentity_SetSteamID64(void* identity, ulong id);
-    [DllImport(D, CallingConvention = C)] public static extern unsafe ulong SteamAPI_SteamNetworkingIdentity_GetSteamID64(void* identity);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern unsafe void SteamAPI_SteamNetworkingIdentity_Clear(void* identity);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern unsafe void SteamAPI_SteamNetworkingIdentity_SetSteamID64(void* identity, ulong id);
+    [DllImport(Dll, CallingConvention = Cdecl)] public static extern unsafe ulong SteamAPI_SteamNetworkingIdentity_GetSteamID64(void* identity);
 
     static SteamNative()
     {
@@ -106,7 +106,7 @@ internal static class SteamNative
 
     private static IntPtr Resolve(string name, Assembly asm, DllImportSearchPath? path)
     {
-        if (name != D) return IntPtr.Zero;
+        if (name != Dll) return IntPtr.Zero;
         return GetModuleHandleW("steam_api64.dll");
     }
 

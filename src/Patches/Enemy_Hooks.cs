@@ -208,14 +208,14 @@ internal static class SkillGate
 internal static class EnemySync_AIFireballFanSkill_Activate
 {
     private static bool Prefix(AIFireballFanSkill __instance) => SkillGate.Prefix(__instance);
-    private static void Postfix(AIFireballFanSkill __instance, bool __runOriginal) => SkillGate.Postfix(__instance, 1, __runOriginal);
+    private static void Postfix(AIFireballFanSkill __instance, bool __runOriginal) => SkillGate.Postfix(__instance, EnemySync.SkillFireballFan, __runOriginal);
 }
 
 [HarmonyPatch(typeof(AIGroundSpikeSkill), nameof(AIGroundSpikeSkill.Activate))]
 internal static class EnemySync_AIGroundSpikeSkill_Activate
 {
     private static bool Prefix(AIGroundSpikeSkill __instance) => SkillGate.Prefix(__instance);
-    private static void Postfix(AIGroundSpikeSkill __instance, bool __runOriginal) => SkillGate.Postfix(__instance, 2, __runOriginal);
+    private static void Postfix(AIGroundSpikeSkill __instance, bool __runOriginal) => SkillGate.Postfix(__instance, EnemySync.SkillGroundSpike, __runOriginal);
 }
 
 [HarmonyPatch(typeof(AIGroundSpikeSkill), nameof(AIGroundSpikeSkill.Erupt))]

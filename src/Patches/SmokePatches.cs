@@ -12,17 +12,17 @@ namespace DRGSMultiplayer.Patches
             try
             {
                 var orig = AccessTools.Method(typeof(Player), nameof(Player.Move));
-                var pre = typeof(SmokePatches).GetMethod("MovePrefix",
+                var movePrefix = typeof(SmokePatches).GetMethod("MovePrefix",
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-                harmony.Patch(orig, prefix: new HarmonyMethod(pre));
+                harmony.Patch(orig, prefix: new HarmonyMethod(movePrefix));
                 Plugin.Log.LogInfo("[smoke] patched Player.Move (bot movement)");
 
                 if (Smoke.God)
                 {
                     var td = AccessTools.Method(typeof(Player), nameof(Player.TakeDamage));
-                    var pre2 = typeof(SmokePatches).GetMethod("GodPrefix",
+                    var godPrefix = typeof(SmokePatches).GetMethod("GodPrefix",
                         System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-                    harmony.Patch(td, prefix: new HarmonyMethod(pre2));
+                    harmony.Patch(td, prefix: new HarmonyMethod(godPrefix));
                     Plugin.Log.LogInfo("[smoke] god mode: local dwarf takes no damage");
                 }
             }

@@ -14,10 +14,7 @@ namespace DRGSMultiplayer.Patches
     {
         internal static bool IsSynced(MineableBlock b)
         {
-            RockBlock r = b.TryCast<RockBlock>();
-            if (r != null) return true;
-            MaterialBlock m = b.TryCast<MaterialBlock>();
-            return m != null;
+            return b.TryCast<RockBlock>() != null || b.TryCast<MaterialBlock>() != null;
         }
     }
 

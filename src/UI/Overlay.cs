@@ -14,7 +14,7 @@ internal static class Overlay
     private static int _errors;
 
     private static float _x, _y;
-    private const float W = 460f;
+    private const float Width = 460f;
     private const float Pad = 10f;
     private const float Row = 24f;
     private static string _lobbyInput = "";
@@ -49,7 +49,7 @@ internal static class Overlay
 
         var net = NetManager.Instance;
         var lobby = net.Lobby;
-        GUI.Box(new Rect(Pad, Pad, W, _contentHeight + 20f),
+        GUI.Box(new Rect(Pad, Pad, Width, _contentHeight + 20f),
             "DRGS Multiplayer " + Plugin.Version
             + "  [inst " + NetManager.InstanceIndex + " | " + net.TransportName
             + "]  (toggle: " + Plugin.ToggleKeyName + ")");
@@ -104,8 +104,8 @@ internal static class Overlay
 
         if (lobby.InLobby)
         {
-            GUI.Label(new Rect(_x, _y, W - 90f, Row), "Lobby ID: " + lobby.LobbyId.ToString());
-            if (Button("Copy", _x + W - 20f - 64f, 64f, true))
+            GUI.Label(new Rect(_x, _y, Width - 90f, Row), "Lobby ID: " + lobby.LobbyId.ToString());
+            if (Button("Copy", _x + Width - 20f - 64f, 64f, true))
                 Clipboard.Set(lobby.LobbyId.ToString());
             _y += 28f;
 
@@ -134,17 +134,17 @@ internal static class Overlay
                 if (shown++ >= 6) break;
                 bool versionOk = fl.ModVersion == Plugin.Version;
                 string tag = string.IsNullOrEmpty(fl.ModVersion) ? "no mod/unknown" : "v" + fl.ModVersion;
-                GUI.Label(new Rect(_x, _y, W - 90f, Row), $"  {fl.FriendName}  [{tag}]");
-                if (Button("Join", _x + W - 20f - 64f, 64f, versionOk && !lobby.Busy))
+                GUI.Label(new Rect(_x, _y, Width - 90f, Row), $"  {fl.FriendName}  [{tag}]");
+                if (Button("Join", _x + Width - 20f - 64f, 64f, versionOk && !lobby.Busy))
                     net.Join(fl.LobbyId);
                 _y += Row;
             }
             _y += 4f;
-            GUI.Label(new Rect(_x, _y, W - 160f, Row), "Join by lobby ID (clipboard)");
-            if (Button("Paste+Join", _x + W - 20f - 134f, 134f, !lobby.Busy))
+            GUI.Label(new Rect(_x, _y, Width - 160f, Row), "Join by lobby ID (clipboard)");
+            if (Button("Paste+Join", _x + Width - 20f - 134f, 134f, !lobby.Busy))
             {
                 _lobbyInput = (Clipboard.Get() ?? "").Trim();
-                if (ulong.TryParse(_lobbyInput, out ulong pid)) net.Join(pid);
+                if (ulong.TryParse(_lobbyInput, out ulong lobbyId)) net.Join(lobbyId);
                 else Plugin.Log.LogWarning($"[ui] clipboard is not a lobby ID: '{_lobbyInput}'");
             }
             _y += Row;
@@ -163,7 +163,7 @@ internal static class Overlay
 
     private static void Label(string s)
     {
-        GUI.Label(new Rect(_x, _y, W - 20f, Row), s);
+        GUI.Label(new Rect(_x, _y, Width - 20f, Row), s);
         _y += 22f;
     }
 

@@ -58,7 +58,7 @@ internal static partial class EnemySync
         if (_hooked) return;
         _hooked = true;
         _bSpawn = new(MsgType.EnemySpawn, 24);
-        _bResync = new(MsgType.EnemySpawn, 24);
+        _bResyncSpawn = new(MsgType.EnemySpawn, 24);
         _bSnap = new(MsgType.EnemySnap, 10);
         _bGone = new(MsgType.EnemyGone, 5);
         _bHp = new(MsgType.EnemyHp, 6);
@@ -439,12 +439,12 @@ internal static partial class EnemySync
 
     private static void RetargetAwayFromUnusable()
     {
-        Player hi = GameRefs.Player;
-        if (hi == null) return;
+        Player hostPlayer = GameRefs.Player;
+        if (hostPlayer == null) return;
         foreach (HostRec r in HostList)
         {
             if (r.TargetPtr == IntPtr.Zero) continue;
-            bool usable = r.TargetPtr == hi.Pointer;
+            bool usable = r.TargetPtr == hostPlayer.Pointer;
             if (!usable)
                 foreach (Anchor a in Anchors.Values)
                     if (a.Ptr == r.TargetPtr) { usable = a.Usable; break; }
@@ -454,7 +454,6 @@ internal static partial class EnemySync
 
     private static void HostSnapshot(double now)
     {
-        int sent = 0;
         foreach (HostRec r in HostList)
         {
             if (now - r.SpawnedAt < SnapDelayAfterSpawn) continue;
@@ -470,7 +469,6 @@ internal static partial class EnemySync
             r.QX = qx; r.QY = qy; r.QZ = qz; r.QYaw = ry; r.QFlags = qf; r.LastSent = now;
             BinaryWriter w = _bSnap.Add(_hostStage, SinkSnap);
             w.Write(r.Id); w.Write(qx); w.Write(qy); w.Write(qz); w.Write(ry); w.Write(qf);
-            sent++;
         }
         _bSnap.Flush();
     }
@@ -524,7 +522,7 @@ internal static partial class EnemySync
     {
         try
         {
-            return (byte)((e.isObjectiveTarget ? 1 : 0) | (e.IsTargetable ? 2 : 0));
+            return (byte)((e.isObjectiveTarget ? FlagObjective : 0) | (e.IsTargetable ? FlagTargetable : 0));
         }
         catch { return fallback; }
     }
@@ -576,16 +574,15 @@ internal static partial class EnemySync
     {
         for (int attempt = 0; attempt < 65535; attempt++)
         {
-            ushort c = _nextId;
+            ushort id = _nextId;
             _nextId = (ushort)(_nextId + 1);
-            ushort id = c;
             if (_nextId == 0) _nextId = 1;
             if (id != 0 && !HostById.ContainsKey(id)) return id;
         }
         return 0;
     }
 
-    private static void WriteSpawn(HostRec rec, Batch b, System.Action<byte[]> sink)
+    private static void WriteSpawn(HostRec rec, Batch b, Action<byte[]> sink)
     {
         Vector3 p = rec.Tr.position;
         float yaw = rec.Tr.eulerAngles.y;
@@ -639,8 +636,8 @@ internal static partial class EnemySync
         if (!HostByPtr.TryGetValue(e.Pointer, out HostRec rec)) return;
         if (rec.SwapPlayer != null)
         {
-            Player hi = GameRefs.Player;
-            if (hi != null) e.player = hi;
+            Player hostPlayer = GameRefs.Player;
+            if (hostPlayer != null) e.player = hostPlayer;
         }
     }
 
@@ -681,11 +678,11 @@ internal static partial class EnemySync
             try
             {
                 if (rec.Skills == null) rec.Skills = BuildSkills(e);
-                for (int si = 0; si < rec.Skills.Count && 128 + si < 255; si++)
+                for (int si = 0; si < rec.Skills.Count && SkillHandlerBase + si < 255; si++)
                 {
                     AIFireballFanSkill f = rec.Skills[si] != null ? rec.Skills[si].TryCast<AIFireballFanSkill>() : null;
                     Assets.Scripts.SkillSystem.AIProjectileHandler pr = f != null ? f.projectileHandler : null;
-                    if (pr != null && pr.Pointer == h.Pointer) { idx = 128 + si; break; }
+                    if (pr != null && pr.Pointer == h.Pointer) { idx = SkillHandlerBase + si; break; }
                 }
             }
             catch { }
@@ -881,13 +878,13 @@ internal static partial class EnemySync
             Plugin.Log.LogInfo($"[enemy] host: resync request for stage {stage} from {from} ignored (host stage {_hostStage})");
             return;
         }
-        System.Action<byte[]> sink = buf => Net.Send(from, buf, true);
+        Action<byte[]> sink = buf => Net.Send(from, buf, true);
         int n = 0;
         foreach (HostRec r in HostList)
         {
-            try { WriteSpawn(r, _bResync, sink); n++; } catch { }
+            try { WriteSpawn(r, _bResyncSpawn, sink); n++; } catch { }
         }
-        _bResync.Flush();
+        _bResyncSpawn.Flush();
         foreach (HostRec r in HostList)
         {
             BinaryWriter w = _bResyncFlags.Add(_hostStage, sink);
@@ -1183,8 +1180,8 @@ internal static partial class EnemySync
     {
         try
         {
-            bool obj = (flags & 1) != 0;
-            bool target = (flags & 2) != 0;
+            bool obj = (flags & FlagObjective) != 0;
+            bool target = (flags & FlagTargetable) != 0;
             if (p.E.isObjectiveTarget != obj) p.E.SetObjectiveTarget(obj);
             if (p.E.IsTargetable != target) p.E.SetIsTargetable(target);
         }
@@ -1490,11 +1487,11 @@ internal static partial class EnemySync
         var hs = b != null ? b.weaponHandlers : null;
         Assets.Scripts.SkillSystem.AIWeaponHandler w = null;
         Assets.Scripts.SkillSystem.AIProjectileHandler pr = null;
-        if (idx >= 128 && idx != 255)
+        if (idx >= SkillHandlerBase && idx != 255)
         {
             if (kind != 1) return;
             List<AISkill> sk = PuppetSkills(p);
-            int si = idx - 128;
+            int si = idx - SkillHandlerBase;
             AIFireballFanSkill f = si < sk.Count && sk[si] != null ? sk[si].TryCast<AIFireballFanSkill>() : null;
             pr = f != null ? f.projectileHandler : null;
             if (pr == null) return;
@@ -1740,7 +1737,7 @@ internal static partial class EnemySync
 
     private static void OnMessage(ulong from, byte type, BinaryReader r)
     {
-        if (type < 30 || type > 44) return;
+        if (type < (byte)MsgType.EnemySpawn || type > (byte)MsgType.EnemyHuuliReq) return;
         try
         {
             int stage = r.ReadInt16();
@@ -1826,7 +1823,7 @@ internal static partial class EnemySync
         public int ListIndex;
     }
 
-    private static Batch _bSpawn, _bSnap, _bGone, _bHp, _bResync, _bAttack, _bFlags, _bResyncFlags, _bLoot, _bResyncLoot, _bHeal;
+    private static Batch _bSpawn, _bSnap, _bGone, _bHp, _bResyncSpawn, _bAttack, _bFlags, _bResyncFlags, _bLoot, _bResyncLoot, _bHeal;
     private static Batch _bSkill;
     private static ushort[] _hostBossIds;
     private static int _hostBossObjType;
@@ -1935,7 +1932,7 @@ internal static partial class EnemySync
     {
         private readonly MsgType _type;
         private readonly int _max;
-        private readonly System.IO.MemoryStream _ms = new(MaxPacket + 64);
+        private readonly MemoryStream _ms = new(MaxPacket + 64);
         private readonly BinaryWriter _w;
         private int _count;
         private Action<byte[]> _sink;

@@ -114,7 +114,7 @@ internal static class ObjectiveSync
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogError("[objective] host tick: " + ex?.ToString());
+                Plugin.Log.LogError("[objective] host tick: " + ex);
             }
         }
         else if (EnemySync.ClientActive)
@@ -125,7 +125,7 @@ internal static class ObjectiveSync
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogError("[objective] client tick: " + ex?.ToString());
+                Plugin.Log.LogError("[objective] client tick: " + ex);
             }
         }
         else if (_hostStage != int.MinValue || _stateStage != int.MinValue || OutContrib.Count > 0)
@@ -379,7 +379,7 @@ internal static class ObjectiveSync
                 if (Mismatched.Add(i))
                 {
                     _stMismatch++;
-                    Plugin.Log.LogWarning($"[objective] client: host objective #{i} (type {state.Type}) does not match mine ({op.objective?.name}, type {(int)type}); not synced");
+                    Plugin.Log.LogWarning($"[objective] client: host objective #{i} (type {state.Type}) does not match mine ({op.objective?.name}, type {type}); not synced");
                 }
                 continue;
             }
@@ -497,7 +497,7 @@ internal static class ObjectiveSync
 
     private static void OnMessage(ulong from, byte type, BinaryReader r)
     {
-        if (type < 90 || type > 92)
+        if (type < (byte)MsgType.ObjectiveContrib || type > (byte)MsgType.ObjectivePod)
             return;
         try
         {

@@ -28,7 +28,7 @@ namespace DRGSMultiplayer.Game
         private static readonly HashSet<ulong> RemoteDowned = new HashSet<ulong>();
         private static readonly Dictionary<ulong, Prog> Progress = new Dictionary<ulong, Prog>();
 
-        private sealed class Prog { public float Pct; public double T; }
+        private sealed class Prog { public float Fraction; public double T; }
 
         private static ulong _reviveTarget;    // remote being revived (0 = none)
         private static float _reviveT;         // seconds of proximity so far
@@ -84,7 +84,7 @@ namespace DRGSMultiplayer.Game
         public static void OnProgress(ulong reviver, ulong target, byte pct)
         {
             if (reviver == Net.LocalId) return;
-            Progress[target] = new Prog { Pct = Mathf.Clamp01(pct / 100f), T = NetManager.Now };
+            Progress[target] = new Prog { Fraction = Mathf.Clamp01(pct / 100f), T = NetManager.Now };
         }
 
         // msg Revive: reviver has completed the timer next to target.
@@ -172,7 +172,7 @@ namespace DRGSMultiplayer.Game
 
         public static void Reset()
         {
-            var w = _weaponsOff;
+            var weaponsWereOff = _weaponsOff;
             LocalDowned = false;
             AllowHeal = false;
             RemoteDowned.Clear();
@@ -182,7 +182,7 @@ namespace DRGSMultiplayer.Game
             _reviveT = 0f;
             _weaponsOff = false;
             ClearTints();
-            if (w) { try { GameRefs.Player?.ToggleWeapons(true); } catch { } }
+            if (weaponsWereOff) { try { GameRefs.Player?.ToggleWeapons(true); } catch { } }
         }
 
         // ---- per-frame -------------------------------------------------------
@@ -299,8 +299,8 @@ namespace DRGSMultiplayer.Game
         {
             if (!RemoteDowned.Contains(id)) return "";
             string s = "  DOWNED";
-            if (Progress.TryGetValue(id, out var pr) && pr.Pct > 0.01f)
-                s += $" - reviving {Mathf.RoundToInt(pr.Pct * 100f)}%";
+            if (Progress.TryGetValue(id, out var pr) && pr.Fraction > 0.01f)
+                s += $" - reviving {Mathf.RoundToInt(pr.Fraction * 100f)}%";
             else if (_reviveTarget == id && _reviveT > 0.05f)
                 s += $" - reviving {Mathf.RoundToInt(Mathf.Clamp01(_reviveT / Duration) * 100f)}%";
             return s;
@@ -456,7 +456,7 @@ namespace DRGSMultiplayer.Game
                     HudText(new Rect(0, y, Screen.width, 48f), "DOWNED");
                     string sub = $"A teammate must stand next to you for {Duration:0} s to revive you";
                     float pr = 0f;
-                    if (Progress.TryGetValue(Net.LocalId, out var me)) pr = me.Pct;
+                    if (Progress.TryGetValue(Net.LocalId, out var me)) pr = me.Fraction;
                     if (pr > 0.01f) sub = $"Being revived {Mathf.RoundToInt(pr * 100f)}%";
                     HudText(new Rect(0, y + 44f, Screen.width, 36f), sub);
                 }

@@ -384,7 +384,7 @@ internal static class Session
                     if (Net.IsHost)
                     {
                         owner = from;
-                        byte[] fwd = Packet.Build(MsgType.PlayerState, ww => s.Write(ww, owner));
+                        byte[] fwd = Packet.Build(MsgType.PlayerState, w => s.Write(w, owner));
                         Net.Broadcast(fwd, false, except: from);
                     }
                     if (owner != 0 && owner != Net.LocalId) ProxyManager.OnState(owner, s);
@@ -425,7 +425,7 @@ internal static class Session
                     if (Net.IsHost)
                     {
                         owner = from;
-                        byte[] fwd = Packet.Build(MsgType.StageEvent, ww => { ww.Write(owner); ww.Write((byte)kind); ww.Write(stage); ww.Write(info); });
+                        byte[] fwd = Packet.Build(MsgType.StageEvent, w => { w.Write(owner); w.Write((byte)kind); w.Write(stage); w.Write(info); });
                         Net.Broadcast(fwd, true, except: from);
                     }
                     if (owner == Net.LocalId) break;

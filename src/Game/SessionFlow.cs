@@ -30,7 +30,7 @@ namespace DRGSMultiplayer.Game
         public static bool CoOpRun { get { return Session.Active && Session.RunSeed != 0; } }
 
         private static readonly Dictionary<long, HostGate> Gates = new Dictionary<long, HostGate>();
-        private static readonly HashSet<ulong> Out = new HashSet<ulong>();     // participants that have left the run
+        private static readonly HashSet<ulong> LeftRun = new HashSet<ulong>();     // participants that have left the run
         private static readonly List<ulong> Tmp = new List<ulong>();
 
         private static string _lastEvent = "";
@@ -72,7 +72,7 @@ namespace DRGSMultiplayer.Game
             Net.OnMessage += OnMessage;
             Net.OnPeerLeft += delegate(ulong id)
             {
-                Out.Remove(id);
+                LeftRun.Remove(id);
                 foreach (HostGate g in Gates.Values) g.Ready.Remove(id);
                 Revive.OnPeerLeft(id);
             };
@@ -163,7 +163,7 @@ namespace DRGSMultiplayer.Game
             into.Clear();
             into.Add(Net.LocalId);
             foreach (ulong id in Net.Peers.Keys)
-                if (!Out.Contains(id)) into.Add(id);
+                if (!LeftRun.Contains(id)) into.Add(id);
         }
 
         public static bool AllDowned()
@@ -200,8 +200,7 @@ namespace DRGSMultiplayer.Game
             if (Net.IsHost) HostMarkReady(Net.LocalId, kind, stage);
             else
             {
-                var w = Packet.Build(MsgType.GateReady, delegate(BinaryWriter x) { x.Write((byte)kind); x.Write(stage); });
-                Net.SendToHost(w, true);
+                Net.SendToHost(Packet.Build(MsgType.GateReady, delegate(BinaryWriter w) { w.Write((byte)kind); w.Write(stage); }), true);
             }
             return true;
         }
@@ -387,9 +386,9 @@ namespace DRGSMultiplayer.Game
 
         public static void ResetAll(string why)
         {
-            bool hadState = _local != null || Revive.LocalDowned || Gates.Count > 0 || Out.Count > 0 || LostHandled;
+            bool hadState = _local != null || Revive.LocalDowned || Gates.Count > 0 || LeftRun.Count > 0 || LostHandled;
             _local = null; _proceedPending = false;
-            Gates.Clear(); Out.Clear(); LostHandled = false;
+            Gates.Clear(); LeftRun.Clear(); LostHandled = false;
             BypassGate = false; BypassDeath = false;
             Revive.Reset();
             if (hadState) Plugin.Log.LogInfo("[flow] reset (" + why + ")");
@@ -505,7 +504,7 @@ namespace DRGSMultiplayer.Game
                             Relay(from, Packet.Build(MsgType.RunLeft, delegate(BinaryWriter w) { w.Write(id); }), true);
                         }
                         if (id == Net.LocalId || id == 0) break;
-                        Out.Add(id);
+                        LeftRun.Add(id);
                         Revive.OnPeerLeft(id);
                         foreach (HostGate g in Gates.Values) g.Ready.Remove(id);
                         Plugin.Log.LogInfo("[flow] peer " + NameOf(id) + " left the run");

@@ -115,7 +115,7 @@ namespace DRGSMultiplayer.Game
             else if (_wasConnected && !_lostLogged)
             {
                 _lostLogged = true;
-                double leftUntilEnd = _quitAtDeadline(now) - now;
+                double leftUntilEnd = QuitDeadline(now) - now;
                 if (leftUntilEnd > 15 && _endScreenSince < 0) Plugin.Log.LogWarning($"[smoke] connection lost (state={Net.State}, {leftUntilEnd:0}s before the planned end)");
                 else Plugin.Log.LogInfo("[smoke] peer gone near the end of the run (ignored)");
             }
@@ -133,7 +133,7 @@ namespace DRGSMultiplayer.Game
             _nextPing = now + 2;
             if (!Net.IsConnected || Net.Peers.Count == 0) return;
             int seq = ++_pingSeq; double t0 = now;
-            byte[] pkt = DRGSMultiplayer.Net.Packet.Build(MsgType.SmokePing, (BinaryWriter w) => { w.Write(seq); w.Write(t0); });
+            byte[] pkt = Packet.Build(MsgType.SmokePing, (BinaryWriter w) => { w.Write(seq); w.Write(t0); });
             if (Net.IsHost) Net.Broadcast(pkt); else Net.SendToHost(pkt);
         }
 
@@ -144,7 +144,7 @@ namespace DRGSMultiplayer.Game
                 if (type == (byte)MsgType.SmokePing)
                 {
                     int seq = r.ReadInt32(); double t0 = r.ReadDouble();
-                    Net.Send(from, DRGSMultiplayer.Net.Packet.Build(MsgType.SmokePong, (BinaryWriter w) => { w.Write(seq); w.Write(t0); }));
+                    Net.Send(from, Packet.Build(MsgType.SmokePong, (BinaryWriter w) => { w.Write(seq); w.Write(t0); }));
                 }
                 else if (type == (byte)MsgType.SmokePong)
                 {
@@ -176,15 +176,15 @@ namespace DRGSMultiplayer.Game
             Plugin.Log.LogInfo(s);
         }
 
-        static FieldInfo F(Type t, string name)
+        static FieldInfo StaticField(Type t, string name)
         {
             string key = t.Name + "." + name;
             if (FieldCache.TryGetValue(key, out FieldInfo fi)) return fi;
             fi = t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             FieldCache[key] = fi; return fi;
         }
-        static string Stat(Type t, string name) { try { var fi = F(t, name); return fi == null ? "?" : Convert.ToString(fi.GetValue(null), CultureInfo.InvariantCulture); } catch { return "?"; } }
-        static int CountOf(Type t, string name) { try { var fi = F(t, name); if (fi == null) return -1; var v = fi.GetValue(null) as ICollection; return v != null ? v.Count : -1; } catch { return -1; } }
+        static string Stat(Type t, string name) { try { var fi = StaticField(t, name); return fi == null ? "?" : Convert.ToString(fi.GetValue(null), CultureInfo.InvariantCulture); } catch { return "?"; } }
+        static int CountOf(Type t, string name) { try { var fi = StaticField(t, name); if (fi == null) return -1; var v = fi.GetValue(null) as ICollection; return v != null ? v.Count : -1; } catch { return -1; } }
         static int Shared() => Net.IsHost ? CountOf(typeof(EnemySync), "HostList") : 0;
         static int Puppets() => !Net.IsHost ? CountOf(typeof(EnemySync), "PupById") : 0;
 
@@ -210,7 +210,7 @@ namespace DRGSMultiplayer.Game
         const double EndScreenQuitAfter = 15;
 
         // Planned end: Minutes after the run started, but never later than the hard cap.
-        static double _quitAtDeadline(double now)
+        static double QuitDeadline(double now)
         {
             double hardCap = _t0 + (Minutes + HardCapExtraMinutes) * 60;
             if (_runStart >= 0) return Math.Min(hardCap, _runStart + Minutes * 60);
@@ -220,7 +220,7 @@ namespace DRGSMultiplayer.Game
         static void CheckQuit(double now)
         {
             if (_quitting) return;
-            double deadline = _quitAtDeadline(now);
+            double deadline = QuitDeadline(now);
             bool sawEndScreen = _endScreenSince >= 0 && now - _endScreenSince >= EndScreenQuitAfter;
             if (now < deadline && !sawEndScreen) return;
             _quitting = true; _quitAt = now;

@@ -12,9 +12,9 @@ namespace DRGSMultiplayer.Game;
 internal sealed class FxEvent
 {
     public FxKind Kind;
-    public uint Key;       // explosion: award key; projectile: per-shooter seq
+    public uint Key;       // projectile: name hash of its prefab; explosion: of its override VFX (0 = none)
     public byte Dmg;
-    public Vector3 A;      // projectile: emit; explosion/shrapnel: impact; beam: unused
+    public Vector3 Pos;    // projectile: emit; explosion/shrapnel: impact; beam: unused
     public Vector3 Dir;    // projectile direction (unit)
     public float Speed;
     public float Life;
@@ -39,7 +39,7 @@ internal sealed class FxEvent
             case FxKind.Projectile:
                 w.Write(Key);
                 w.Write(Dmg);
-                w.Write(A.x); w.Write(A.y); w.Write(A.z);
+                w.Write(Pos.x); w.Write(Pos.y); w.Write(Pos.z);
                 w.Write(Pack(Dir.x)); w.Write(Pack(Dir.y)); w.Write(Pack(Dir.z));
                 w.Write((ushort)Mathf.Clamp(Mathf.RoundToInt(Speed * 32f), 0, 65535));
                 w.Write((byte)Mathf.Clamp(Mathf.RoundToInt(Life * 20f), 1, 255));
@@ -47,11 +47,11 @@ internal sealed class FxEvent
             case FxKind.Explosion:
                 w.Write(Dmg);
                 w.Write(Key);
-                w.Write(A.x); w.Write(A.y); w.Write(A.z);
+                w.Write(Pos.x); w.Write(Pos.y); w.Write(Pos.z);
                 w.Write((ushort)Mathf.Clamp(Mathf.RoundToInt(Radius * 100f), 0, 65535));
                 break;
             case FxKind.Shrapnel:
-                w.Write(A.x); w.Write(A.y); w.Write(A.z);
+                w.Write(Pos.x); w.Write(Pos.y); w.Write(Pos.z);
                 w.Write((ushort)Mathf.Clamp(Mathf.RoundToInt(Radius * 100f), 0, 65535));
                 break;
             case FxKind.Beam:
@@ -75,7 +75,7 @@ internal sealed class FxEvent
             case FxKind.Projectile:
                 e.Key = r.ReadUInt32();
                 e.Dmg = r.ReadByte();
-                e.A = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                e.Pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 e.Dir = new Vector3(Unpack(r.ReadInt16()), Unpack(r.ReadInt16()), Unpack(r.ReadInt16()));
                 e.Speed = r.ReadUInt16() / 32f;
                 e.Life = r.ReadByte() / 20f;
@@ -83,11 +83,11 @@ internal sealed class FxEvent
             case FxKind.Explosion:
                 e.Dmg = r.ReadByte();
                 e.Key = r.ReadUInt32();
-                e.A = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                e.Pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 e.Radius = r.ReadUInt16() / 100f;
                 break;
             case FxKind.Shrapnel:
-                e.A = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                e.Pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 e.Radius = r.ReadUInt16() / 100f;
                 break;
             case FxKind.Beam:

@@ -10,8 +10,8 @@ namespace DRGSMultiplayer.Game;
 /// game instance mines independently; this keeps them in step.
 ///
 /// Wire format:
-///   TERRAIN_EDIT   i16 stage | u16 count | { i16 x, i16 y, u8 kind, (u8 frac if kind==0) }
-///   TERRAIN_RESYNC i16 stage            (client -> host: "send me the rest of the run")
+///   TerrainEdit    i16 stage | u16 count | { i16 x, i16 y, u8 kind, (u8 frac if kind==0) }
+///   TerrainResync  i16 stage            (client -> host: "send me the rest of the run")
 /// Coordinates are game coordinates (see MineableBlock.x / .y).
 /// </summary>
 internal static class TerrainSync
@@ -162,14 +162,14 @@ internal static class TerrainSync
         for (int off = 0; off < edits.Count; off += MaxEditsPerPacket)
         {
             int n = Math.Min(MaxEditsPerPacket, edits.Count - off);
-            int from = off;
+            int start = off;
             byte[] pkt = Packet.Build(MsgType.TerrainEdit, w =>
             {
                 w.Write((short)stage);
                 w.Write((ushort)n);
                 for (int i = 0; i < n; i++)
                 {
-                    var (k, e) = edits[from + i];
+                    var (k, e) = edits[start + i];
                     WriteEdit(w, (short)(k >> 16), (short)(k & 0xFFFF), e.Kind, e.Frac);
                 }
             });

@@ -35,7 +35,7 @@ namespace DRGSMultiplayer.Game
 
         // ---------------------------------------------------------------
         // Local token bucket: every event either takes a token or counts
-        // as a dropped_rate. Over the limit, shots simply stop getting a
+        // as a rate drop. Over the limit, shots simply stop getting a
         // visual; gameplay is untouched.
         static readonly List<FxEvent> Out = new List<FxEvent>();
         static double _tokens = Burst;
@@ -89,7 +89,7 @@ namespace DRGSMultiplayer.Game
             }
             if (!TakeToken()) return;
             Out.Add(new FxEvent { Kind = FxKind.Projectile, Key = key, Dmg = (byte)p.damageType,
-                A = origin, Dir = dir.normalized, Speed = speed, Life = life });
+                Pos = origin, Dir = dir.normalized, Speed = speed, Life = life });
         }
 
         public static void OnExplosion(Vector3 pos, float radius, EDamageType dmg,
@@ -100,13 +100,13 @@ namespace DRGSMultiplayer.Game
             try { if (overrideVfx != null) key = HashName(overrideVfx.gameObject.name); }
             catch { }
             Out.Add(new FxEvent { Kind = FxKind.Explosion, Key = key, Dmg = (byte)dmg,
-                A = pos, Radius = radius });
+                Pos = pos, Radius = radius });
         }
 
         public static void OnShrapnel(Vector3 pos, float radius)
         {
             if (!CanSend || !TakeToken()) return;
-            Out.Add(new FxEvent { Kind = FxKind.Shrapnel, A = pos, Radius = radius });
+            Out.Add(new FxEvent { Kind = FxKind.Shrapnel, Pos = pos, Radius = radius });
         }
 
         // -- Beams -------------------------------------------------------
@@ -269,25 +269,25 @@ namespace DRGSMultiplayer.Game
                         if (pf.Tokens < 1.0) { _statDroppedIn++; continue; }
                         pf.Tokens -= 1.0;
                     }
-                    if (pf.Q.Count >= MaxPending) { _statDroppedIn++; continue; }
-                    pf.Q.Add(new Pending { Due = t + pf.Offset + effectGrace, E = e });
+                    if (pf.Scheduled.Count >= MaxPending) { _statDroppedIn++; continue; }
+                    pf.Scheduled.Add(new Pending { Due = t + pf.Offset + EffectGrace, Event = e });
                 }
             }
             catch (Exception ex) { Plugin.Log.LogError($"[fx] message from {from}: {ex.Message}"); }
         }
 
-        const double effectGrace = 0.10;
+        const double EffectGrace = 0.10;
 
         sealed class PeerFx
         {
-            public readonly List<Pending> Q = new List<Pending>();
+            public readonly List<Pending> Scheduled = new List<Pending>();
             public readonly Dictionary<ushort, BeamVis> Beams = new Dictionary<ushort, BeamVis>();
             public double Tokens = Burst;
             public double LastRefill;
             public double Offset = double.NaN;
         }
 
-        sealed class Pending { public double Due; public FxEvent E; }
+        sealed class Pending { public double Due; public FxEvent Event; }
         sealed class BeamVis { public readonly List<LineRenderer> Lines = new List<LineRenderer>(); public byte Dmg; public double LastUpdate; }
 
         // -- Prefab cache and pooling ------------------------------------
@@ -296,7 +296,7 @@ namespace DRGSMultiplayer.Game
         // anything gets a tracer fallback so the event still reads.
         sealed class LiveProj
         {
-            public Tmpl T; public GameObject Go; public Transform Tr;
+            public Tmpl Template; public GameObject Go; public Transform Tr;
             public Vector3 Origin, Dir; public float Speed;
             public double Born, End;
             public ulong Peer;
@@ -532,7 +532,7 @@ namespace DRGSMultiplayer.Game
             dir.Normalize();
             var t = Resolve(e.Key, e.Dmg, now);
             if (t == null || t.Go == null) { _statDropTmpl++; return; }
-            var pos = e.A + dir * (e.Speed * (float)age);
+            var pos = e.Pos + dir * (e.Speed * (float)age);
             var rot = Quaternion.LookRotation(dir);
 
             GameObject go = null;
@@ -553,8 +553,8 @@ namespace DRGSMultiplayer.Game
 
             Live.Add(new LiveProj
             {
-                T = t, Go = go, Tr = go.transform,
-                Origin = e.A, Dir = dir, Speed = e.Speed,
+                Template = t, Go = go, Tr = go.transform,
+                Origin = e.Pos, Dir = dir, Speed = e.Speed,
                 Born = now - age, End = now - age + e.Life,
                 Peer = peer,
             });
@@ -582,7 +582,7 @@ namespace DRGSMultiplayer.Game
             try
             {
                 lp.Go.SetActive(false);
-                if (lp.T.Free.Count < 64) lp.T.Free.Push(lp.Go);
+                if (lp.Template.Free.Count < 64) lp.Template.Free.Push(lp.Go);
                 else UnityEngine.Object.Destroy(lp.Go);
             }
             catch { }
@@ -638,7 +638,7 @@ namespace DRGSMultiplayer.Game
 
             var vfx = vm.SpawnVFX(prefab.gameObject, 5);
             if (vfx == null) return;
-            vfx.transform.position = e.A;
+            vfx.transform.position = e.Pos;
             if (e.Radius > 0f) vfx.SetRadiusProperty(e.Radius);
             vfx.Play();
             _statSpawned++;
@@ -652,7 +652,7 @@ namespace DRGSMultiplayer.Game
             var eh = player.explosionHandler;
             var vm = player.vfxManager;
             if (eh == null || vm == null || eh.shrapnelVFX == null) return;
-            vm.SpawnVFXAndPlay(eh.shrapnelVFX.gameObject, e.A, 5);
+            vm.SpawnVFXAndPlay(eh.shrapnelVFX.gameObject, e.Pos, 5);
             _statSpawned++;
         }
 
@@ -801,7 +801,7 @@ namespace DRGSMultiplayer.Game
             Live.Clear();
             foreach (var pf in Peers.Values)
             {
-                pf.Q.Clear();
+                pf.Scheduled.Clear();
                 foreach (var k in new List<ushort>(pf.Beams.Keys)) RemoveBeam(pf, k);
             }
             Out.Clear();
@@ -817,13 +817,13 @@ namespace DRGSMultiplayer.Game
 
         static void TickPeer(ulong id, PeerFx pf, double now)
         {
-            for (var i = 0; i < pf.Q.Count;)
+            for (var i = 0; i < pf.Scheduled.Count;)
             {
-                var p = pf.Q[i];
+                var p = pf.Scheduled[i];
                 if (now < p.Due) { i++; continue; }
-                pf.Q.RemoveAt(i);
-                try { Apply(id, pf, p.E, now - p.Due, now); }
-                catch (Exception e) { Plugin.Log.LogError($"[fx] apply {p.E.Kind}: {e.Message}"); }
+                pf.Scheduled.RemoveAt(i);
+                try { Apply(id, pf, p.Event, now - p.Due, now); }
+                catch (Exception e) { Plugin.Log.LogError($"[fx] apply {p.Event.Kind}: {e.Message}"); }
             }
             if (pf.Beams.Count > 0)
             {
@@ -886,7 +886,7 @@ namespace DRGSMultiplayer.Game
 
         static bool HasQueued()
         {
-            foreach (var pf in Peers.Values) if (pf.Q.Count > 0) return true;
+            foreach (var pf in Peers.Values) if (pf.Scheduled.Count > 0) return true;
             return false;
         }
 

@@ -25,10 +25,10 @@ namespace DRGSMultiplayer.Game
             public MsgType Type;
             public int Stage;
             public int Id;
-            public byte B;
+            public byte Kind;
             public Vector3 Pos;
             public bool HasPos;
-            public float F;
+            public float Radius;
             public int X, Y;
             public ulong Who;
         }
@@ -300,7 +300,7 @@ namespace DRGSMultiplayer.Game
             if (ZoneById.ContainsKey(m.Id)) return;
             MapGenerator map = GameRefs.Map;
             if (map == null) { Plugin.Log.LogWarning($"[world] client: no MapGenerator for zone #{m.Id}"); return; }
-            var type = (ActivationZone.ERewardType)m.B;
+            var type = (ActivationZone.ERewardType)m.Kind;
             // PlaceActivationZone consumes the game's own RNG, and that stream is used by
             // gameplay too. A host and its clients each run the same zones on their own
             // streams, so without this, anything rolled after a zone placement would differ
@@ -314,8 +314,8 @@ namespace DRGSMultiplayer.Game
             { Plugin.Log.LogWarning($"[world] client: PlaceActivationZone returned null for zone #{m.Id}"); return; }
             zone.transform.position = m.Pos;
             RegisterZone(m.Id, zone);
-            if (Math.Abs(zone.radius - m.F) > 0.01f)
-                Plugin.Log.LogWarning($"[world] client: zone #{m.Id} radius {zone.radius} vs host {m.F}");
+            if (Math.Abs(zone.radius - m.Radius) > 0.01f)
+                Plugin.Log.LogWarning($"[world] client: zone #{m.Id} radius {zone.radius} vs host {m.Radius}");
             ApplyDepth++;
             try { CoreGameEvents.TriggerActivationZoneAdded(type); }
             finally { ApplyDepth--; }
@@ -549,7 +549,7 @@ namespace DRGSMultiplayer.Game
         {
             var all = UnityEngine.Object.FindObjectsByType(Il2CppType.Of<MapEggSack>(), FindObjectsSortMode.None);
             MapEggSack best = null;
-            float bestD = 1f; // anything more than a metre away is not this sack
+            float bestD = SackMatch; // anything more than a metre away is not this sack
             foreach (UnityEngine.Object o in all)
             {
                 MapEggSack s = o?.TryCast<MapEggSack>();
@@ -642,14 +642,14 @@ namespace DRGSMultiplayer.Game
             if (sack == null)
             {
                 _stDropped++;
-                Plugin.Log.LogWarning($"[world] client: no egg sack near ({m.Pos.x:F1},{m.Pos.z:F1}) (kind {m.B})");
+                Plugin.Log.LogWarning($"[world] client: no egg sack near ({m.Pos.x:F1},{m.Pos.z:F1}) (kind {m.Kind})");
                 return;
             }
             SackAllowed.Add(sack.Pointer);
             ApplyDepth++;
             try
             {
-                if (m.B == 1)
+                if (m.Kind == 1)
                 {
                     if (!sack.isTriggered) sack.OnTriggerEnter(null);
                 }
@@ -707,7 +707,7 @@ namespace DRGSMultiplayer.Game
 
         private static void OnMessage(ulong from, byte type, BinaryReader r)
         {
-            if (type < 130 || type > 138) return;
+            if (type < (byte)MsgType.ZoneSpawn || type > (byte)MsgType.SackTrigger) return;
             try
             {
                 var mt = (MsgType)type;
@@ -742,9 +742,9 @@ namespace DRGSMultiplayer.Game
                 {
                     case MsgType.ZoneSpawn:
                         m.Id = r.ReadByte();
-                        m.B = r.ReadByte();
+                        m.Kind = r.ReadByte();
                         m.Pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                        m.F = r.ReadSingle();
+                        m.Radius = r.ReadSingle();
                         break;
                     case MsgType.ZoneActivated:
                         m.Id = r.ReadByte();
@@ -759,7 +759,7 @@ namespace DRGSMultiplayer.Game
                         break;
                     case MsgType.SackTrigger:
                         m.Pos = new Vector3(r.ReadSingle(), 0f, r.ReadSingle());
-                        m.B = r.ReadByte();
+                        m.Kind = r.ReadByte();
                         break;
                     default: return;
                 }

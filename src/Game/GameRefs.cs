@@ -37,7 +37,7 @@ namespace DRGSMultiplayer.Game
 
         public static void Refresh(double now)
         {
-            if (GC != null && Player != null) return; // already good
+            if (Ready) return; // already good
             if (now < _nextFind) return;
             _nextFind = now + 2.0;
             try

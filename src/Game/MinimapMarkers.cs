@@ -31,8 +31,8 @@ namespace DRGSMultiplayer.Game
         static UIMinimap _ui;             // cached once found
         static double _nextFind;
         static bool _broken;              // stop trying
-        static bool _checked;
-        static readonly List<(ulong id, Vector3 pos, bool light)> Tmp = new List<(ulong, Vector3, bool)>();
+        static bool _scaleLogged;
+        static readonly List<(ulong id, Vector3 pos, bool alive)> VisibleRemotes = new List<(ulong, Vector3, bool)>();
         static readonly List<ulong> Gone = new List<ulong>();
 
         private sealed class Marker
@@ -65,12 +65,12 @@ namespace DRGSMultiplayer.Game
 
             if (!FindMinimap()) return;
 
-            ProxyManager.CollectVisible(Tmp);
+            ProxyManager.CollectVisible(VisibleRemotes);
 
             // drop markers for players who left/vanished
             Gone.Clear();
             foreach (var id in Markers.Keys)
-                if (!Tmp.Exists(t => t.id == id)) Gone.Add(id);
+                if (!VisibleRemotes.Exists(t => t.id == id)) Gone.Add(id);
             foreach (var id in Gone) Remove(id);
 
             var src = _ui.playerDot;
@@ -84,9 +84,9 @@ namespace DRGSMultiplayer.Game
             var srcRT = src.GetComponent<RectTransform>();
 
             // Log the size of one world unit in the minimap frame once.
-            if (!_checked)
+            if (!_scaleLogged)
             {
-                _checked = true;
+                _scaleLogged = true;
                 Vector3 sample = frame.InverseTransformVector(imgRT.TransformVector(new Vector3(1f, 0f, 0f)));
                 Plugin.Log.LogInfo($"[minimap] 1 world unit = {sample.magnitude:0.###} px on the minimap frame ({frame.rect.width:0}x{frame.rect.height:0})");
             }
@@ -95,7 +95,7 @@ namespace DRGSMultiplayer.Game
             var frameRect = frame.rect;
             bool blink = (Time.unscaledTime % 0.8f) < 0.5f;
 
-            foreach (var (id, pos, light) in Tmp)
+            foreach (var (id, pos, alive) in VisibleRemotes)
             {
                 if (!Markers.TryGetValue(id, out var m) || m.Dot == null)
                 {

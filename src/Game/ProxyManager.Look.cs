@@ -27,12 +27,12 @@ internal static partial class ProxyManager
             if (!Loads.TryGetValue(want.Key, out var ld)) Loads[want.Key] = ld = new SkinLoad { Data = sd };
             if (!ld.Started || ld.Failed)
             {
-                if (ld.Failed) Addressables.Release(ld.H);
+                if (ld.Failed) Addressables.Release(ld.Handle);
                 ld.Started = true; ld.Failed = false;
-                ld.H = Addressables.LoadAssetAsync<GameObject>(sd.PrefabRef);
+                ld.Handle = Addressables.LoadAssetAsync<GameObject>(sd.PrefabRef);
             }
-            if (!ld.H.IsDone) return;
-            if (ld.H.Status != AsyncOperationStatus.Succeeded || ld.H.Result == null)
+            if (!ld.Handle.IsDone) return;
+            if (ld.Handle.Status != AsyncOperationStatus.Succeeded || ld.Handle.Result == null)
             {
                 ld.Failed = true;
                 rp.NextLookTry = now + 5.0;
@@ -43,8 +43,8 @@ internal static partial class ProxyManager
             var old = new System.Collections.Generic.List<GameObject>();
             for (int i = 0; i < rp.Gfx.childCount; i++) old.Add(rp.Gfx.GetChild(i).gameObject);
             var gfx = player.gfxContainer;
-            var local = ctl.ActiveSkin != null ? ((Component)ctl.ActiveSkin).transform : gfx;
-            if (gfx == null || !TryCloneInto(rp, ld.H.Result, gfx, ((Component)player).transform, local, out var made))
+            var local = ctl.ActiveSkin != null ? ctl.ActiveSkin.transform : gfx;
+            if (gfx == null || !TryCloneInto(rp, ld.Handle.Result, gfx, player.transform, local, out var made))
             {
                 rp.NextLookTry = now + 5.0;
                 return;

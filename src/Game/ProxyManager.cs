@@ -103,7 +103,7 @@ internal static partial class ProxyManager
     sealed class SkinLoad
     {
         public SkinData Data;
-        public AsyncOperationHandle<GameObject> H;
+        public AsyncOperationHandle<GameObject> Handle;
         public bool Started, Failed;
     }
 
@@ -274,7 +274,7 @@ internal static partial class ProxyManager
     {
         var player = GameRefs.Player;
         if (player == null) return false;
-        var playerTr = ((Component)player).transform;
+        var playerTr = player.transform;
         var gfx = player.gfxContainer;
         var ctl = player.SkinController;
         var skin = ctl != null ? ctl.ActiveSkin : null;
@@ -293,7 +293,7 @@ internal static partial class ProxyManager
         // TryCloneInto declines and the whole gfxContainer is cloned instead.
         if (skin != null)
         {
-            if (TryCloneInto(rp, ((Component)skin).gameObject, gfx, playerTr, ((Component)skin).transform, out _))
+            if (TryCloneInto(rp, skin.gameObject, gfx, playerTr, skin.transform, out _))
                 return true;
             Plugin.Log.LogWarning("[proxy] skin clone references bones outside the skin; trying gfxContainer clone");
         }
@@ -302,7 +302,7 @@ internal static partial class ProxyManager
             rp.CloneWarned = true;
             Plugin.Log.LogWarning($"[proxy] local skin not available (controller={ctl != null}); trying gfxContainer clone");
         }
-        return TryCloneInto(rp, ((Component)gfx).gameObject, gfx, playerTr, gfx, out _);
+        return TryCloneInto(rp, gfx.gameObject, gfx, playerTr, gfx, out _);
     }
 
     // Instantiates src (the skin or gfxContainer), strips scripts, parents it under rp.Gfx
@@ -323,9 +323,9 @@ internal static partial class ProxyManager
             var cloneTr = clone.transform;
             // skinned meshes whose root bone lies outside the clone can't be shown on their own;
             // declines this attempt only — the caller falls back to the gfxContainer
-            var foot = clone.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            var skinned = clone.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             var allRend = clone.GetComponentsInChildren<Renderer>(true);
-            foreach (var smr in foot)
+            foreach (var smr in skinned)
             {
                 var rb = smr.rootBone;
                 if (rb != null && !rb.IsChildOf(cloneTr)) { UnityEngine.Object.Destroy(holder); return false; }
@@ -339,8 +339,7 @@ internal static partial class ProxyManager
 
             // final pose: pose-transform space -> gfx-local space (gfx is the proxy's
             // yaw-only container, so this maps in gfx-space the clone is parented into)
-            Vector3 gfxOff = gfx.position - playerTr.position;
-            rp.Gfx.localPosition = gfxOff;
+            rp.Gfx.localPosition = gfx.position - playerTr.position;
             Vector3 cPos = Vector3.zero;
             var cRot = Quaternion.identity;
             var cScale = Vector3.one;
@@ -503,8 +502,7 @@ internal static partial class ProxyManager
             if (nm.IsHost)
             {
                 owner = from; // trust the connection, not the payload
-                var fwd = Packet.Build(MsgType.PlayerLook, (w) => WriteLook(w, owner, look));
-                nm.Broadcast(fwd, reliable: false, except: from);
+                nm.Broadcast(Packet.Build(MsgType.PlayerLook, (w) => WriteLook(w, owner, look)), reliable: false, except: from);
             }
             if (owner == 0 || owner == nm.LocalId) return;
             if (Looks.TryGetValue(owner, out var prev) && prev.Key == look.Key) return;

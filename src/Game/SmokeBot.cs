@@ -103,13 +103,13 @@ namespace DRGSMultiplayer.Game
 
             // ---- automated choices: level-up, overclock, mutator
             bool lu = false;
-            UILevelUpForm chosen = null;
+            UILevelUpForm levelUpForm = null;
             try
             {
                 var f = ui.LevelUpScreen;
                 lu = f != null && SmokeMenu.Vis(f)
                      && (st == GameController.EGameState.LevelUp || st == GameController.EGameState.Victory);
-                if (lu) chosen = f;
+                if (lu) levelUpForm = f;
             }
             catch (Exception e) { Smoke.Warn("levelup probe", e); }
             if (lu)
@@ -124,7 +124,7 @@ namespace DRGSMultiplayer.Game
                 if (now >= _luNext)
                 {
                     _luNext = now + 0.8;  // retry if the pick did not close the form
-                    PickLevelUp(chosen);
+                    PickLevelUp(levelUpForm);
                 }
             }
             else _luSince = -1d;

@@ -30,7 +30,7 @@ internal static class SmokeMenu
     internal static T Find<T>() where T : Il2CppObjectBase
     {
         UnityEngine.Object found = UnityEngine.Object.FindFirstObjectByType(Il2CppType.Of<T>());
-        if (!(found != null)) return default;
+        if (found == null) return default;
         return found.TryCast<T>();
     }
 
@@ -171,7 +171,7 @@ internal static class SmokeMenu
         int ready = 0;
         foreach (RemotePlayer p in ProxyManager.All)
         {
-            if (now - p.LastRecv > 2) continue;
+            if (now - p.LastRecv > ProxyManager.StaleAfter) continue;
             if (p.Latest.GameState == 1) ready++;
         }
         if (ready < Net.Peers.Count) _peersAtMenuSince = -1;
@@ -197,7 +197,7 @@ internal static class SmokeMenu
         if (gc == null || rs == null || ui == null) { Plugin.Log.LogWarning("[smoke] auto-start: game services not ready yet"); return; }
 
         Plugin.Log.LogInfo($"[smoke] auto-start attempt {_startAttempts}: Endless (else Mastery) / Elimination / first biome / min hazard / class from save");
-        PickMasteryChallenge(rs, out ChallengeDataSet set, out ChallengeData ch);
+        PickChallenge(rs, out ChallengeDataSet set, out ChallengeData ch);
         if (ch == null) { Plugin.Log.LogWarning("[smoke] auto-start: no usable Endless/Mastery challenge found; aborting attempt"); return; }
         int haz = 0;                                          // minimum hazard (Endless challenges may raise it)
         try { ChallengeDataEndless ce = ch.TryCast<ChallengeDataEndless>(); if (ce != null) haz = Math.Max(0, ce.MinHazIndex); } catch { }
@@ -229,7 +229,7 @@ internal static class SmokeMenu
     // ---------- non-fatal helpers ----------
 
     /// Endless sets preferred, Mastery sets as fallback.
-    private static void PickMasteryChallenge(RunSettingsManager rs, out ChallengeDataSet set, out ChallengeData ch)
+    private static void PickChallenge(RunSettingsManager rs, out ChallengeDataSet set, out ChallengeData ch)
     {
         set = null; ch = null;
         ChallengeDataSetCollection col = rs.challengeManager?.challengeDataSetCollection;

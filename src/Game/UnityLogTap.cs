@@ -21,8 +21,7 @@ internal static class UnityLogTap
             Application.SetStackTraceLogType(LogType.Error, StackTraceLogType.ScriptOnly);
             Application.SetStackTraceLogType(LogType.Exception, StackTraceLogType.ScriptOnly);
 
-            _cb = DelegateSupport.ConvertDelegate<Application.LogCallback>(
-                (Action<string, string, LogType>)OnLog);
+            _cb = DelegateSupport.ConvertDelegate<Application.LogCallback>(OnLog);
             Application.logMessageReceived += _cb;
             Plugin.Log.LogInfo("[diag] Unity log tap installed (stack traces for game errors)");
         }
@@ -43,9 +42,9 @@ internal static class UnityLogTap
             if (st == _lastStack && now - _lastAt < 2.0) return;
             _lastStack = st;
             _lastAt = now;
-            string cid = condition ?? "";
-            if (cid.Length > 160) cid = cid.Substring(0, 160) + "...";
-            Plugin.Log.LogWarning($"[diag] stack for Unity {type} \"{cid}\":\n{st}");
+            string message = condition ?? "";
+            if (message.Length > 160) message = message.Substring(0, 160) + "...";
+            Plugin.Log.LogWarning($"[diag] stack for Unity {type} \"{message}\":\n{st}");
         }
         catch { /* never let logging throw */ }
     }
